@@ -22,7 +22,6 @@ namespace BotanyPotsHost
         // BepInEx: paths under the run's folder, the plug-in files in one folder, then the chainloader.
         public void LoadPlugins(params Type[] extraPlugins)
         {
-            FrameLoop.Reset();
             Paths.SetRoot(Path.Combine(Root, "BepInEx"));
             foreach (string file in PluginFiles)
                 File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(Paths.PluginPath, file), true);
@@ -49,6 +48,7 @@ namespace BotanyPotsHost
             var inventory = new GameObject("Inventory_screen", typeof(RectTransform));
             inventory.transform.SetParent(gui.transform, false);
             inventory.AddComponent<InventoryGui>();
+            new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             new GameObject("Player").AddComponent<Player>().SetLocalPlayer();
             FrameLoop.Step(0.02f);
         }
