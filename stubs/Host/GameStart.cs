@@ -36,13 +36,16 @@ namespace BotanyPotsHost
             FrameLoop.Step(0.02f);
         }
 
-        // The world scene: the menu's ObjectDB goes, the network, prefabs, item database, GUI and a local player come up.
+        // The world scene: the menu's ObjectDB goes, the network, prefabs, item database, GUI and a local player come up;
+        // the item database wakes last, so the world's registration sees the player.
         public void EnterWorld()
         {
             if (ObjectDB.instance) UnityEngine.Object.DestroyImmediate(ObjectDB.instance.gameObject);
             new GameObject("_NetworkManager").AddComponent<ZNet>();
             new GameObject("_ZNetScene").AddComponent<ZNetScene>();
-            new GameObject("_ObjectDB").AddComponent<ObjectDB>();
+            var objectDB = new GameObject("_ObjectDB");
+            objectDB.SetActive(false);
+            objectDB.AddComponent<ObjectDB>();
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
             ((RectTransform)gui.transform).sizeDelta = new Vector2(1920, 1080);
             var inventory = new GameObject("Inventory_screen", typeof(RectTransform));
@@ -50,6 +53,7 @@ namespace BotanyPotsHost
             inventory.AddComponent<InventoryGui>();
             new GameObject("EventSystem").AddComponent<UnityEngine.EventSystems.EventSystem>();
             new GameObject("Player").AddComponent<Player>().SetLocalPlayer();
+            objectDB.SetActive(true);
             FrameLoop.Step(0.02f);
         }
 

@@ -48,15 +48,18 @@ namespace Jotunn.Utils
     {
         private static readonly Dictionary<Assembly, BepInPlugin> PluginOfAssembly = new Dictionary<Assembly, BepInPlugin>();
 
-        // The plug-in that called into Jotunn: the first assembly on the stack, other than Jotunn's,
-        // holding a [BepInPlugin] type; Jotunn's own metadata when there is none.
+        // The plug-in that called into Jotunn: the first frame, outside Jotunn, of a [BepInPlugin] type (or a
+        // type nested in one), else of an assembly holding one; Jotunn's own metadata when there is none.
         internal static BepInPlugin GetSourceModMetadata()
         {
             Assembly jotunn = typeof(Main).Assembly;
             foreach (StackFrame frame in new StackTrace(1, false).GetFrames())
             {
-                Assembly assembly = frame.GetMethod()?.DeclaringType?.Assembly;
+                Type type = frame.GetMethod()?.DeclaringType;
+                Assembly assembly = type?.Assembly;
                 if (assembly == null || assembly == jotunn || assembly.IsDynamic) continue;
+                for (Type outer = type; outer != null; outer = outer.DeclaringType)
+                    if (outer.GetCustomAttribute<BepInPlugin>() is BepInPlugin own) return own;
                 BepInPlugin plugin = PluginOf(assembly);
                 if (plugin != null) return plugin;
             }
