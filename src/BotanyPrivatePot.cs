@@ -35,6 +35,8 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
     private static GameObject seedPanel;
     private static Vector2? savedPanelPosition;
     private static Button recoverSeedsButton;
+    private static RectTransform harvestRow;
+    private static string shownHarvest;
     private static readonly List<BotanySeedUiSlot> seedUiSlots = new();
     private static int lastUiSlotCount = -1;
     private string chosenSeed = "";
@@ -696,6 +698,7 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
         seedPanel = null;
         seedUiSlots.Clear();
         recoverSeedsButton = null;
+        harvestRow = null; shownHarvest = null;
         lastUiSlotCount = -1;
     }
 
@@ -810,7 +813,7 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
         // The panel is never smaller than 390 by 270. With 4 columns the width is 76 + 4 × 63 =
         // 328, so it stays 390.
         float chestWidth = Mathf.Max(390f, 76f + columns * cellPitch);
-        float chestHeight = Mathf.Max(270f, 112f + rows * cellPitch + 40f);
+        float chestHeight = Mathf.Max(270f, 112f + rows * cellPitch + 90f);
         seedPanel = new GameObject("BotanyPrivateChestStyleSeedPanel", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
         seedPanel.transform.SetParent(guiRect, false);
         var panelRect = seedPanel.GetComponent<RectTransform>();
@@ -939,6 +942,10 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
         }
         // Hidden until RefreshSeedPanel finds seeds stored beyond the current capacity.
         recover.SetActive(false);
+        // The stored harvest shows in a row of cells above the recover button.
+        harvestRow = new GameObject("PrivateHarvest", typeof(RectTransform)).GetComponent<RectTransform>();
+        harvestRow.SetParent(panelRect, false);
+        RectAt(harvestRow, Vector2.zero, Vector2.zero, new Vector2(14f, 48f), new Vector2(chestWidth - 28f, 46f));
         // Set before refreshing so RefreshSeedPanel does not rebuild the panel again.
         lastUiSlotCount = Slots;
         RefreshSeedPanel();
@@ -999,6 +1006,33 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
                 cell.color = string.IsNullOrEmpty(seed) ? new Color(.53f, .38f, .24f, 1f) : new Color(.63f, .46f, .28f, 1f);
         }
         if (recoverSeedsButton != null) recoverSeedsButton.gameObject.SetActive(Owner && HasStoredSeedsOutsideCapacity());
+        // One cell per stored crop, rebuilt when the harvest changes; a click takes that crop by
+        // hand until the inventory is full.
+        string harvest = string.Join(";", ReadHarvest().Select(p => p.Key + ":" + p.Value));
+        if (harvestRow == null || harvest == shownHarvest) return;
+        shownHarvest = harvest;
+        foreach (Transform old in harvestRow) UnityEngine.Object.Destroy(old.gameObject);
+        int n = 0;
+        foreach (var pair in ReadHarvest().Where(p => p.Value > 0))
+        {
+            string id = pair.Key; int amount = pair.Value;
+            var cell = new GameObject("PrivateHarvest_" + id, typeof(RectTransform), typeof(CanvasRenderer), typeof(Image), typeof(Button));
+            cell.transform.SetParent(harvestRow, false);
+            RectAt(cell.GetComponent<RectTransform>(), Vector2.zero, Vector2.zero, new Vector2(n++ * 50f, 0f), new Vector2(46f, 46f));
+            var image = cell.GetComponent<Image>(); image.color = new Color(.40f, .29f, .15f, .98f);
+            var button = cell.GetComponent<Button>(); button.targetGraphic = image;
+            button.onClick.AddListener(() => { Take(id, amount); RefreshSeedPanel(); });
+            var icon = new GameObject("HarvestIcon", typeof(RectTransform), typeof(CanvasRenderer), typeof(Image));
+            icon.transform.SetParent(cell.transform, false);
+            RectAt(icon.GetComponent<RectTransform>(), new Vector2(.5f, .5f), new Vector2(.5f, .5f), Vector2.zero, new Vector2(38f, 38f));
+            var iconImage = icon.GetComponent<Image>(); iconImage.sprite = SeedSprite(id); iconImage.preserveAspect = true; iconImage.raycastTarget = false;
+            if (InventoryGui.instance.m_containerName != null)
+            {
+                var count = UnityEngine.Object.Instantiate(InventoryGui.instance.m_containerName, cell.transform);
+                count.text = amount.ToString(); count.fontSize = 10f; count.alignment = TextAlignmentOptions.BottomRight; count.raycastTarget = false;
+                var rect = count.rectTransform; rect.anchorMin = Vector2.zero; rect.anchorMax = Vector2.one; rect.offsetMin = Vector2.zero; rect.offsetMax = Vector2.zero;
+            }
+        }
     }
 
     internal static void OnUiSlotPointerDown(int slot, PointerEventData ev)
