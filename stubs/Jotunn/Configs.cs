@@ -3,38 +3,28 @@ using System.Collections.Generic;
 
 namespace Jotunn.Configs
 {
-    internal sealed class RequirementConfig
-    {
-        public string Item;
-        public int Amount;
-        public int AmountPerLevel;
-        public bool Recover = true;
-    }
-
     public class PieceConfig
     {
-        internal readonly List<RequirementConfig> Requirements = new List<RequirementConfig>();
+        internal readonly List<(string Item, int Amount)> Requirements = new List<(string, int)>();
         public string Name { get; set; }
         public string Description { get; set; }
-        public string PieceTable { get; set; } = PieceTables.Hammer;
+        public string PieceTable { get; set; }
         public string Category { get; set; }
         public string[] Usage { get; set; }
 
-        public void AddRequirement(string item, int amount, bool recover = true)
-            => Requirements.Add(new RequirementConfig { Item = item, Amount = amount, Recover = recover });
+        public void AddRequirement(string item, int amount) => Requirements.Add((item, amount));
     }
 
     public class ItemConfig
     {
-        internal readonly List<RequirementConfig> Requirements = new List<RequirementConfig>();
+        internal readonly List<(string Item, int Amount)> Requirements = new List<(string, int)>();
         public string Name { get; set; }
         public string Description { get; set; }
         public string CraftingStation { get; set; }
         public int Amount { get; set; } = 1;
         public int StackSize = -1;
 
-        public void AddRequirement(string item, int amount, int amountPerLevel = 0)
-            => Requirements.Add(new RequirementConfig { Item = item, Amount = amount, AmountPerLevel = amountPerLevel });
+        public void AddRequirement(string item, int amount) => Requirements.Add((item, amount));
     }
 
     public static class PieceTables

@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
 using Jotunn.Extensions;
-using Jotunn.Utils;
 using UnityEngine;
 
 namespace Jotunn.Managers
@@ -15,31 +14,25 @@ namespace Jotunn.Managers
 
         public static event Action OnLocalizationAdded;
 
-        private readonly Dictionary<string, CustomLocalization> localizations = new Dictionary<string, CustomLocalization>();
+        private readonly List<CustomLocalization> localizations = new List<CustomLocalization>();
 
         internal static void ResetState() => instance = null;
 
-        // The same object on every call from the same plug-in.
         public CustomLocalization GetLocalization()
         {
-            var plugin = BepInExUtils.GetSourceModMetadata();
-            if (!localizations.TryGetValue(plugin.GUID, out CustomLocalization localization))
-                localizations[plugin.GUID] = localization = new CustomLocalization(plugin);
+            var localization = new CustomLocalization();
+            localizations.Add(localization);
             return localization;
         }
 
         // Every plug-in's words for the selected language (English where missing) go to the game's Localization.
         internal void PushToGame()
         {
-            Localization game = Localization.instance;
-            if (game == null) return;
             string language = PlayerPrefs.GetString("language", "English");
-            foreach (CustomLocalization localization in localizations.Values)
+            foreach (CustomLocalization localization in localizations)
                 foreach (var word in localization.Words(language))
-                    game.AddWord(word.Key, word.Value);
+                    Localization.instance.AddWord(word.Key, word.Value);
             OnLocalizationAdded.SafeInvoke();
         }
-
-        internal static string GameLocalize(string text) => Localization.instance?.Localize(text);
     }
 }

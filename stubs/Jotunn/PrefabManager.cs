@@ -16,7 +16,7 @@ namespace Jotunn.Managers
 
         public static event Action OnVanillaPrefabsAvailable;
 
-        internal readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+        private readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
         private GameObject container;
 
         internal static void ResetState() => instance = null;
@@ -24,25 +24,19 @@ namespace Jotunn.Managers
 
         public void AddPrefab(GameObject prefab) => Register(prefab, BepInExUtils.GetSourceModMetadata());
 
-        internal bool Register(GameObject prefab, BepInPlugin sourceMod)
+        // Found by GetPrefab, listed by ModQuery, and in ZNetScene now or when it wakes.
+        internal void Register(GameObject prefab, BepInPlugin sourceMod)
         {
-            if (!prefab) { Main.Log.LogWarning("Cannot add a null prefab"); return false; }
-            if (Prefabs.TryGetValue(prefab.name, out GameObject existing) && existing && existing != prefab)
-            {
-                Main.Log.LogWarning($"Prefab {prefab.name} already exists");
-                return false;
-            }
-            Prefabs[prefab.name] = prefab;
+            prefabs[prefab.name] = prefab;
             ModQuery.Add(prefab, sourceMod);
-            if (ZNetScene.instance && !ZNetScene.instance.m_prefabs.Contains(prefab)) ZNetScene.instance.m_prefabs.Add(prefab);
-            return true;
+            if (ZNetScene.instance) ZNetScene.instance.m_prefabs.Add(prefab);
         }
 
         // Custom prefabs first, then the game's registries, then any live or inactive object of that name.
         public GameObject GetPrefab(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            if (Prefabs.TryGetValue(name, out GameObject custom) && custom) return custom;
+            if (prefabs.TryGetValue(name, out GameObject custom)) return custom;
             GameObject found = ZNetScene.instance ? ZNetScene.instance.GetPrefab(name) : null;
             if (!found && ObjectDB.instance) found = ObjectDB.instance.GetItemPrefab(name);
             if (found) return found;
@@ -66,9 +60,8 @@ namespace Jotunn.Managers
 
         internal void RegisterInZNetScene(ZNetScene scene)
         {
-            foreach (GameObject prefab in Prefabs.Values)
-                if (prefab && !scene.m_prefabs.Contains(prefab))
-                    scene.m_prefabs.Add(prefab);
+            foreach (GameObject prefab in prefabs.Values)
+                if (!scene.m_prefabs.Contains(prefab)) scene.m_prefabs.Add(prefab);
         }
     }
 }

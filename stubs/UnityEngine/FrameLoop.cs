@@ -12,9 +12,6 @@ namespace UnityEngine
         public static float unscaledTime => time;
         public static float realtimeSinceStartup => time;
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime => deltaTime;
-        public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static int frameCount { get; internal set; }
     }
 
@@ -53,7 +50,7 @@ namespace UnityEngine
             foreach (Object o in Object.s_live.ToArray()) Object.DestroyImmediate(o);
             foreach (Object o in Object.s_live.ToArray()) o.MarkDestroyed();
             s_calls.Clear(); s_destroys.Clear();
-            Time.time = 0; Time.deltaTime = 0; Time.frameCount = 0; Time.timeScale = 1f;
+            Time.time = 0; Time.deltaTime = 0; Time.frameCount = 0;
             Input.ResetState();
             PlayerPrefs.DeleteAll();
             UnityEngine.EventSystems.EventSystem.current = null;
@@ -83,8 +80,6 @@ namespace UnityEngine
         }
         internal static void CancelInvoke(MonoBehaviour target, string method) =>
             s_calls.RemoveAll(c => ReferenceEquals(c.target, target) && (method == null || c.method == method));
-        internal static bool IsInvoking(MonoBehaviour target, string method) =>
-            s_calls.Any(c => ReferenceEquals(c.target, target) && (method == null || c.method == method));
         internal static void Forget(Component c) => s_calls.RemoveAll(x => ReferenceEquals(x.target, c));
 
         static void RunInvokes()

@@ -5,17 +5,17 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGB565 = 7, DXT1 = 10, DXT5 = 12, BGRA32 = 14 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
         internal Color32[] m_pixels = new Color32[0];
         internal int m_width, m_height;
-        public virtual int width { get => m_width; set => m_width = value; }
-        public virtual int height { get => m_height; set => m_height = value; }
+        public int width => m_width;
+        public int height => m_height;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
         internal void Allocate(int w, int h) { m_width = w; m_height = h; m_pixels = new Color32[w * h]; }
@@ -30,7 +30,6 @@ namespace UnityEngine
         {
             if (m_width == 0 || m_height == 0) return Color.clear;
             float fx = u * m_width - 0.5f, fy = v * m_height - 0.5f;
-            if (filterMode == FilterMode.Point) return Texel((int)Math.Floor(fx + 0.5f), (int)Math.Floor(fy + 0.5f));
             int x0 = (int)Math.Floor(fx), y0 = (int)Math.Floor(fy);
             float tx = fx - x0, ty = fy - y0;
             Color a = Color.Lerp(Texel(x0, y0), Texel(x0 + 1, y0), tx), b = Color.Lerp(Texel(x0, y0 + 1), Texel(x0 + 1, y0 + 1), tx);
@@ -50,9 +49,8 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            Allocate(width, height); format = textureFormat;
+            Allocate(width, height);
         }
-        public TextureFormat format { get; private set; }
         public bool isReadable { get; private set; } = true;
         void CheckReadable() { if (!isReadable) throw new InvalidOperationException("Texture '" + name + "' is not readable, the texture memory can not be accessed from scripts."); }
         public Color32[] GetPixels32() { CheckReadable(); return (Color32[])m_pixels.Clone(); }
@@ -62,13 +60,7 @@ namespace UnityEngine
             if (colors == null || colors.Length != m_pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available in the source array.");
             Array.Copy(colors, m_pixels, colors.Length);
         }
-        public Color GetPixel(int x, int y) { CheckReadable(); return Texel(x, y); }
-        public void SetPixel(int x, int y, Color color) { CheckReadable(); if (x >= 0 && y >= 0 && x < m_width && y < m_height) m_pixels[y * m_width + x] = color; }
-        public Color GetPixelBilinear(float u, float v) { CheckReadable(); return Sample(u, v); }
-        public void Apply() => Apply(true, false);
-        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
-        public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, true);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
         {
             CheckReadable();
@@ -89,11 +81,9 @@ namespace UnityEngine
     {
         static readonly List<RenderTexture> s_pool = new List<RenderTexture>();
         public static RenderTexture active { get; set; }
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Allocate(width, height); this.format = format; depth_ = depth; }
-        int depth_;
-        public RenderTextureFormat format { get; private set; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer = 0, RenderTextureFormat format = RenderTextureFormat.Default)
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { Allocate(width, height); this.format = format; }
+        public RenderTextureFormat format { get; }
+        public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
             RenderTexture rt = s_pool.FirstOrDefault(r => r && r.m_width == width && r.m_height == height && r.format == format);
             if (rt != null) { s_pool.Remove(rt); Array.Clear(rt.m_pixels, 0, rt.m_pixels.Length); return rt; }
@@ -104,7 +94,6 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
         // Each destination pixel samples the source at uv * scale + offset.
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
@@ -121,12 +110,7 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Rect textureRect => rect;
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-        public Bounds bounds => new Bounds(new Vector3((rect.width / 2f - pivot.x) / pixelsPerUnit, (rect.height / 2f - pivot.y) / pixelsPerUnit, 0),
-            new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0));
+        public Rect textureRect { get; private set; }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
@@ -136,7 +120,7 @@ namespace UnityEngine
                 Debug.LogError("Could not create a sprite: the rect lies outside the texture.");
                 return null;
             }
-            return new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit };
+            return new Sprite { texture = texture, textureRect = rect };
         }
     }
 
@@ -145,14 +129,9 @@ namespace UnityEngine
         static readonly Dictionary<string, Shader> s_shaders = new Dictionary<string, Shader>();
         static readonly Dictionary<string, string[]> s_known = new Dictionary<string, string[]>
         {
-            ["Standard"] = new[] { "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_SmoothnessTextureChannel", "_Metallic", "_MetallicGlossMap",
-                "_SpecularHighlights", "_GlossyReflections", "_BumpScale", "_BumpMap", "_Parallax", "_ParallaxMap", "_OcclusionStrength", "_OcclusionMap",
-                "_EmissionColor", "_EmissionMap", "_DetailMask", "_DetailAlbedoMap", "_DetailNormalMapScale", "_DetailNormalMap", "_UVSec", "_Mode", "_SrcBlend", "_DstBlend", "_ZWrite" },
-            ["Custom/Piece"] = new[] { "_Color", "_MainTex", "_BumpMap", "_Glossiness", "_Metallic", "_EmissionColor", "_EmissionMap" },
-            ["Sprites/Default"] = new[] { "_MainTex", "_Color" },
+            // The shaders asked for here, with the properties asked about.
+            ["Standard"] = new[] { "_Color", "_MainTex", "_Glossiness", "_Metallic", "_SpecularHighlights", "_GlossyReflections" },
             ["UI/Default"] = new[] { "_MainTex", "_Color" },
-            ["Unlit/Texture"] = new[] { "_MainTex" },
-            ["Unlit/Color"] = new[] { "_Color" },
         };
         internal HashSet<string> m_properties;
         Shader(string name, IEnumerable<string> props) { this.name = name; m_properties = new HashSet<string>(props); }
@@ -183,22 +162,13 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_values[name] = value;
         public Color GetColor(string name) => Get(name, name == "_Color" && HasProperty(name) ? Color.white : new Color(0, 0, 0, 0));
         public void SetFloat(string name, float value) => m_values[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
-        public void SetInt(string name, int value) => m_values[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetTexture(string name, Texture value) => m_values[name] = value;
-        public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
         internal override Object CloneObject() => new Material(this);
     }
 
     public class Font : Object
     {
-        public Font() { }
         public Font(string name) { this.name = name; }
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public Mesh() { }
         public Bounds bounds { get; set; }
         public int vertexCount => m_vertices.Length;
-        public bool isReadable => true;
         public Vector3[] vertices { get => (Vector3[])m_vertices.Clone(); set => m_vertices = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector3[] normals { get => (Vector3[])m_normals.Clone(); set => m_normals = (Vector3[])(value ?? new Vector3[0]).Clone(); }
         public Vector2[] uv { get => (Vector2[])(m_uvs[0] ?? new Vector2[0]).Clone(); set => m_uvs[0] = (Vector2[])value?.Clone(); }
@@ -36,8 +35,6 @@ namespace UnityEngine
             }
             return true;
         }
-        public int[] GetTriangles(int submesh) => (int[])m_submeshes[submesh].Clone();
-        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles?.ToList(), submesh);
         public void SetTriangles(List<int> triangles, int submesh)
         {
             if (submesh < 0 || submesh >= m_submeshes.Count) throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
@@ -46,9 +43,7 @@ namespace UnityEngine
             RecalculateBounds();
         }
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
         public void SetUVs(int channel, List<Vector2> uvs) => m_uvs[channel] = uvs.ToArray();
-        public void Clear() { m_vertices = new Vector3[0]; m_normals = new Vector3[0]; Array.Clear(m_uvs, 0, m_uvs.Length); m_submeshes = new List<int[]> { new int[0] }; bounds = default; }
         public void RecalculateBounds()
         {
             if (m_vertices.Length == 0) { bounds = default; return; }
@@ -88,24 +83,12 @@ namespace UnityEngine
         Material[] m_materials = new Material[0];
         public bool enabled { get; set; } = true;
         public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
-        public bool receiveShadows { get; set; } = true;
         public Material sharedMaterial
         {
             get => m_materials.Length > 0 ? m_materials[0] : null;
             set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])(value ?? new Material[0]).Clone(); }
-        public Material material
-        {
-            get
-            {
-                Material m = sharedMaterial;
-                if (m != null && !m.name.EndsWith(" (Instance)")) { m = new Material(m) { name = m.name + " (Instance)" }; sharedMaterial = m; }
-                return m;
-            }
-            set => sharedMaterial = value;
-        }
         internal virtual Mesh RenderedMesh => null;
         public Bounds bounds
         {
@@ -134,7 +117,7 @@ namespace UnityEngine
 
     public class SkinnedMeshRenderer : Renderer
     {
-        public Mesh sharedMesh { get; set; }
+        public Mesh sharedMesh { get; }
         internal override Mesh RenderedMesh => sharedMesh;
     }
 
@@ -146,7 +129,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
+        public bool isTrigger { get; }
         internal Bounds MeshBounds() => GetComponent<MeshFilter>()?.sharedMesh?.bounds ?? new Bounds(Vector3.zero, Vector3.one);
     }
 
@@ -157,38 +140,23 @@ namespace UnityEngine
         internal override void OnAttached() { Bounds b = MeshBounds(); center = b.center; size = b.size; }
     }
 
-    public sealed class SphereCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-    }
+    public sealed class SphereCollider : Collider { }
 
-    public sealed class CapsuleCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;
-    }
+    public sealed class CapsuleCollider : Collider { }
 
     public sealed class MeshCollider : Collider
     {
         public bool convex { get; set; }
         public Mesh sharedMesh { get; set; }
-        internal override void OnAttached() => sharedMesh = GetComponent<MeshFilter>()?.sharedMesh;
     }
 
     public sealed class Camera : Behaviour { }
-
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
 
     // A root canvas covers the 1920 x 1080 screen, with world units equal to screen pixels.
     [RequireComponent(typeof(RectTransform))]
     public sealed class Canvas : Behaviour
     {
-        public float scaleFactor { get; set; } = 1f;
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
-        public int sortingOrder { get; set; }
+        public float scaleFactor { get; } = 1f;
         internal override void OnAttached()
         {
             if (transform.parent != null || !(transform is RectTransform rt)) return;
@@ -200,10 +168,9 @@ namespace UnityEngine
 
     public sealed class CanvasRenderer : Component { }
 
-    public enum TextAnchor { UpperLeft = 0, UpperCenter = 1, UpperRight = 2, MiddleLeft = 3, MiddleCenter = 4, MiddleRight = 5, LowerLeft = 6, LowerCenter = 7, LowerRight = 8 }
-    public enum HorizontalWrapMode { Wrap = 0, Overflow = 1 }
-    public enum VerticalWrapMode { Truncate = 0, Overflow = 1 }
-    public enum FontStyle { Normal = 0, Bold = 1, Italic = 2, BoldAndItalic = 3 }
+    public enum TextAnchor { MiddleLeft = 3, MiddleCenter = 4, LowerRight = 8 }
+    public enum HorizontalWrapMode { Wrap = 0 }
+    public enum VerticalWrapMode { Truncate = 0 }
 
     internal static class Primitives
     {
@@ -228,8 +195,7 @@ namespace UnityEngine
                         t.AddRange(new[] { s, s + 1, s + 2, s, s + 2, s + 3 });
                     }
                     break;
-                case PrimitiveType.Sphere: Round(v, uv, t, 0f); break;
-                case PrimitiveType.Capsule: Round(v, uv, t, 0.5f); break;
+                case PrimitiveType.Sphere: Sphere(v, uv, t); break;
                 case PrimitiveType.Cylinder:
                     const int seg = 20;
                     for (int i = 0; i <= seg; i++)
@@ -245,33 +211,23 @@ namespace UnityEngine
                         for (int i = 0; i < seg; i++) t.AddRange(y > 0 ? new[] { c, c + i + 2, c + i + 1 } : new[] { c, c + i + 1, c + i + 2 });
                     }
                     break;
-                case PrimitiveType.Plane:
-                    for (int z = 0; z <= 10; z++) for (int x = 0; x <= 10; x++) { v.Add(new Vector3(5 - x, 0, 5 - z)); uv.Add(new Vector2(x / 10f, z / 10f)); }
-                    for (int z = 0; z < 10; z++) for (int x = 0; x < 10; x++) { int s = z * 11 + x; t.AddRange(new[] { s, s + 11, s + 12, s, s + 12, s + 1 }); }
-                    break;
-                default:
-                    v.AddRange(new[] { new Vector3(-0.5f, -0.5f, 0), new Vector3(0.5f, -0.5f, 0), new Vector3(-0.5f, 0.5f, 0), new Vector3(0.5f, 0.5f, 0) });
-                    uv.AddRange(new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) });
-                    t.AddRange(new[] { 0, 3, 1, 3, 0, 2 });
-                    break;
             }
             m = new Mesh { name = type.ToString() };
             m.SetVertices(v); m.SetUVs(0, uv); m.SetTriangles(t, 0); m.RecalculateNormals();
             return s_meshes[type] = m;
         }
 
-        // Sphere of radius 0.5; a capsule shifts the upper and lower halves by +-stretch.
-        static void Round(List<Vector3> v, List<Vector2> uv, List<int> t, float stretch)
+        // Sphere of radius 0.5.
+        static void Sphere(List<Vector3> v, List<Vector2> uv, List<int> t)
         {
             const int rings = 12, seg = 16;
             for (int r = 0; r <= rings; r++)
             {
                 float phi = r * Mathf.PI / rings, y = Mathf.Cos(phi) * 0.5f, rad = Mathf.Sin(phi) * 0.5f;
-                float shift = stretch == 0 ? 0 : r <= rings / 2 ? stretch : -stretch;
                 for (int s = 0; s <= seg; s++)
                 {
                     float th = s * 2 * Mathf.PI / seg;
-                    v.Add(new Vector3(Mathf.Cos(th) * rad, y + shift, Mathf.Sin(th) * rad)); uv.Add(new Vector2(s / (float)seg, 1 - r / (float)rings));
+                    v.Add(new Vector3(Mathf.Cos(th) * rad, y, Mathf.Sin(th) * rad)); uv.Add(new Vector2(s / (float)seg, 1 - r / (float)rings));
                     if (r < rings && s < seg) { int a = r * (seg + 1) + s, b = a + seg + 1; t.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b }); }
                 }
             }

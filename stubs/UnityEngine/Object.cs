@@ -3,15 +3,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum FindObjectsSortMode { None = 0 }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
@@ -31,7 +29,6 @@ namespace UnityEngine
 
         public virtual string name { get => m_name; set => m_name = value ?? ""; }
         public int GetInstanceID() => m_id;
-        internal bool IsAlive => !m_destroyed;
 
         static bool Same(Object a, Object b)
         {
@@ -54,8 +51,6 @@ namespace UnityEngine
             FrameLoop.ScheduleDestroy(obj, Time.time + Math.Max(0f, t));
         }
         public static void DestroyImmediate(Object obj) { if (obj) obj.DestroyNow(); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets) => DestroyImmediate(obj);
-        public static void DontDestroyOnLoad(Object target) { }
 
         internal virtual void DestroyNow() => MarkDestroyed();
         internal void MarkDestroyed() { m_destroyed = true; s_live.Remove(this); }
@@ -63,22 +58,12 @@ namespace UnityEngine
         // ---- find ----
         static bool InActiveScene(Object o) => o is GameObject go ? go.activeInHierarchy : !(o is Component c) || c.gameObject.activeInHierarchy;
         public static T[] FindObjectsOfType<T>() where T : Object => s_live.OfType<T>().Where(o => InActiveScene(o)).ToArray();
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => includeInactive ? s_live.OfType<T>().ToArray() : FindObjectsOfType<T>();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
-        {
-            T[] all = FindObjectsOfType<T>();
-            return sortMode == FindObjectsSortMode.InstanceID ? all.OrderBy(o => o.GetInstanceID()).ToArray() : all;
-        }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsOfType<T>();
 
         // ---- instantiate ----
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, false, null, null);
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent, instantiateInWorldSpace, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, true, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, true, position, rotation);
-        public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
-        public static Object Instantiate(Object original, Transform parent) => Clone(original, parent, false, null, null);
 
         static Object Clone(Object original, Transform parent, bool worldStays, Vector3? pos, Quaternion? rot)
         {
@@ -130,10 +115,9 @@ namespace UnityEngine
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject => (T)CreateInstance(typeof(T));
-        public static ScriptableObject CreateInstance(Type type)
+        public static T CreateInstance<T>() where T : ScriptableObject
         {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            var so = (T)Activator.CreateInstance(typeof(T), true);
             Messages.Send(so, "Awake");
             Messages.Send(so, "OnEnable");
             return so;
@@ -150,7 +134,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, Type.EmptyTypes) { }
         public GameObject(string name, params Type[] components)
         {
@@ -169,7 +152,6 @@ namespace UnityEngine
         void AttachTransform(Transform t) { t.m_gameObject = this; m_transform = t; m_components.Add(t); }
 
         public Transform transform => m_transform;
-        public GameObject gameObject => this;
         public bool activeSelf => m_activeSelf;
         public bool activeInHierarchy
         {
@@ -181,8 +163,6 @@ namespace UnityEngine
                 return true;
             }
         }
-        public bool CompareTag(string t) => tag == t;
-
         public void SetActive(bool value)
         {
             if (m_activeSelf == value) return;
@@ -207,9 +187,7 @@ namespace UnityEngine
             {
                 case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
                 case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
                 case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = go.GetComponent<MeshFilter>().sharedMesh; break;
             }
             return go;
         }
@@ -239,15 +217,12 @@ namespace UnityEngine
 
         public T GetComponent<T>() { foreach (Component c in m_components) if (c is T t && !c.m_destroyed) return t; return default; }
         public Component GetComponent(Type type) { foreach (Component c in m_components) if (type.IsInstanceOfType(c) && !c.m_destroyed) return c; return null; }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed).OfType<T>().ToArray();
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => Walk(includeInactive).OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Walk(includeInactive).OfType<T>().ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) => WalkUp(includeInactive).OfType<T>().FirstOrDefault();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => WalkUp(includeInactive).OfType<T>().ToArray();
 
         IEnumerable<Component> Walk(bool includeInactive)
         {
@@ -285,20 +260,14 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.m_transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
-        public string tag { get => m_gameObject.tag; set => m_gameObject.tag = value; }
-        public bool CompareTag(string t) => m_gameObject.CompareTag(t);
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>(false);
-        public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
 
         internal virtual void OnAttached() { }
 
@@ -357,20 +326,16 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => FrameLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => FrameLoop.CancelInvoke(this, null);
         public void CancelInvoke(string methodName) => FrameLoop.CancelInvoke(this, methodName);
-        public bool IsInvoking() => FrameLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => FrameLoop.IsInvoking(this, methodName);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public static class Resources
     {
         static readonly Dictionary<string, Object> s_builtin = new Dictionary<string, Object>();
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.s_live.OfType<T>().ToArray();
-        public static Object[] FindObjectsOfTypeAll(Type type) => Object.s_live.Where(type.IsInstanceOfType).ToArray();
         public static T GetBuiltinResource<T>(string path) where T : Object
         {
             if (s_builtin.TryGetValue(typeof(T).Name + "/" + path, out Object o) && o) return (T)o;
-            Object made = typeof(T) == typeof(Font) && (path == "LegacyRuntime.ttf" || path == "Arial.ttf") ? new Font(path.Replace(".ttf", "")) : null;
+            Object made = typeof(T) == typeof(Font) && path == "LegacyRuntime.ttf" ? new Font("LegacyRuntime") : null;
             if (made == null) { Debug.LogError("The resource " + path + " could not be loaded from the resource file!"); return null; }
             s_builtin[typeof(T).Name + "/" + path] = made;
             return (T)made;
@@ -390,7 +355,6 @@ namespace UnityEngine
             s_cache[(type, name)] = m;
             return m;
         }
-        internal static bool Has(Object target, string name) => Find(target.GetType(), name) != null;
         internal static void Send(Object target, string name)
         {
             MethodInfo m = Find(target.GetType(), name);

@@ -18,7 +18,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => LocalPos; set => LocalPos = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value; }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -30,7 +29,6 @@ namespace UnityEngine
             get => m_parent != null ? m_parent.rotation * m_localRotation : m_localRotation;
             set => m_localRotation = m_parent != null ? Quaternion.Inverse(m_parent.rotation) * value : value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent != null ? Vector3.Scale(m_parent.lossyScale, m_localScale) : m_localScale;
         internal void SetWorldScale(Vector3 s)
         {
@@ -38,8 +36,6 @@ namespace UnityEngine
             m_localScale = new Vector3(p.x != 0 ? s.x / p.x : s.x, p.y != 0 ? s.y / p.y : s.y, p.z != 0 ? s.z / p.z : s.z);
         }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -53,15 +49,9 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
-        public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
-        public void Rotate(Vector3 eulers) => m_localRotation = m_localRotation * Quaternion.Euler(eulers);
-        public void Translate(Vector3 v) => position += v;
 
         // ---- hierarchy ----
-        public Transform parent { get => m_parent; set => SetParent(value, true); }
-        public Transform root { get { Transform t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
+        public Transform parent => m_parent;
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public int GetSiblingIndex() => m_parent != null ? m_parent.m_children.IndexOf(this) : 0;
@@ -73,7 +63,6 @@ namespace UnityEngine
             list.Insert(Math.Max(0, Math.Min(index, list.Count)), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public bool IsChildOf(Transform parent)
         {
             for (Transform t = this; t != null; t = t.m_parent) if (t == parent) return true;
@@ -93,7 +82,6 @@ namespace UnityEngine
         }
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             SetParentNoActivation(p, worldPositionStays);
@@ -144,7 +132,6 @@ namespace UnityEngine
         public Vector2 pivot { get => m_pivot; set => m_pivot = value; }
         public Vector2 anchoredPosition { get => m_anchoredPosition; set => m_anchoredPosition = value; }
         public Vector2 sizeDelta { get => m_sizeDelta; set => m_sizeDelta = value; }
-        public Vector3 anchoredPosition3D { get => new Vector3(m_anchoredPosition.x, m_anchoredPosition.y, m_z); set { m_anchoredPosition = value; m_z = value.z; } }
         public Vector2 offsetMin
         {
             get => m_anchoredPosition - Vector2.Scale(m_sizeDelta, m_pivot);
@@ -188,25 +175,13 @@ namespace UnityEngine
             get { Vector2 p = AnchorReference + m_anchoredPosition; return new Vector3(p.x, p.y, m_z); }
             set { m_anchoredPosition = (Vector2)value - AnchorReference; m_z = value.z; }
         }
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size)
-        {
-            Vector2 s = m_sizeDelta, ps = Vector2.Scale(ParentRect.size, m_anchorMax - m_anchorMin);
-            if (axis == Axis.Horizontal) s.x = size - ps.x; else s.y = size - ps.y;
-            m_sizeDelta = s;
-        }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
-
-        public void GetLocalCorners(Vector3[] corners)
+        public void GetWorldCorners(Vector3[] corners)
         {
             Rect r = rect;
             corners[0] = new Vector3(r.xMin, r.yMin, 0);
             corners[1] = new Vector3(r.xMin, r.yMax, 0);
             corners[2] = new Vector3(r.xMax, r.yMax, 0);
             corners[3] = new Vector3(r.xMax, r.yMin, 0);
-        }
-        public void GetWorldCorners(Vector3[] corners)
-        {
-            GetLocalCorners(corners);
             Matrix4x4 m = localToWorldMatrix;
             for (int i = 0; i < 4; i++) corners[i] = m.MultiplyPoint3x4(corners[i]);
         }
@@ -234,8 +209,7 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(origin + dir * t);
             return true;
         }
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam) =>
-            ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 p) && rect.rect.Contains(p);
+        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) =>
+            ScreenPointToLocalPointInRectangle(rect, screenPoint, null, out Vector2 p) && rect.rect.Contains(p);
     }
 }

@@ -18,12 +18,7 @@ namespace UnityEngine.UI
         public virtual Material material { get => m_Material != null ? m_Material : defaultGraphicMaterial; set => m_Material = value; }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        public bool maskable { get; set; } = true;
-    }
-
-    public class Image : MaskableGraphic
+    public class Image : Graphic
     {
         public enum Type { Simple = 0, Sliced = 1, Tiled = 2, Filled = 3 }
         public Sprite sprite { get; set; }
@@ -32,56 +27,40 @@ namespace UnityEngine.UI
         public bool preserveAspect { get; set; }
     }
 
-    public class Text : MaskableGraphic
+    public class Text : Graphic
     {
         [SerializeField] string m_Text = "";
         public virtual string text { get => m_Text; set => m_Text = value ?? ""; }
         public Font font { get; set; }
-        public int fontSize { get; set; } = 14;
-        public FontStyle fontStyle { get; set; }
+        // Set by src/ and read by nothing here (no text layout).
+        public int fontSize { get; set; }
         public TextAnchor alignment { get; set; }
-        public bool supportRichText { get; set; } = true;
+        public bool supportRichText { get; set; }
         public bool resizeTextForBestFit { get; set; }
-        public int resizeTextMinSize { get; set; } = 10;
-        public int resizeTextMaxSize { get; set; } = 40;
+        public int resizeTextMinSize { get; set; }
+        public int resizeTextMaxSize { get; set; }
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
     }
 
-    public abstract class BaseMeshEffect : UIBehaviour { }
-
-    public class Shadow : BaseMeshEffect
+    public class Outline : UIBehaviour
     {
-        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
-        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
-        public bool useGraphicAlpha { get; set; } = true;
+        public Color effectColor { get; set; }
+        public Vector2 effectDistance { get; set; }
     }
-
-    public class Outline : Shadow { }
 
     public class RectMask2D : UIBehaviour { }
 
     [Serializable]
     public struct ColorBlock
     {
-        public Color normalColor { get; set; }
         public Color highlightedColor { get; set; }
-        public Color pressedColor { get; set; }
-        public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
         public float colorMultiplier { get; set; }
-        public float fadeDuration { get; set; }
-        public static ColorBlock defaultColorBlock => new ColorBlock
-        {
-            normalColor = Color.white, highlightedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f), pressedColor = new Color(0.78431374f, 0.78431374f, 0.78431374f),
-            selectedColor = new Color(0.9607843f, 0.9607843f, 0.9607843f), disabledColor = new Color(0.78431374f, 0.78431374f, 0.78431374f, 0.5019608f),
-            colorMultiplier = 1f, fadeDuration = 0.1f
-        };
     }
 
     public class Selectable : UIBehaviour
     {
-        [SerializeField] ColorBlock m_Colors = ColorBlock.defaultColorBlock;
+        [SerializeField] ColorBlock m_Colors;
         public Graphic targetGraphic { get; set; }
         public bool interactable { get; set; } = true;
         public ColorBlock colors { get => m_Colors; set => m_Colors = value; }
@@ -94,18 +73,16 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable, IPointerClickHandler, ISubmitHandler
+    public class Button : Selectable
     {
         [Serializable] public class ButtonClickedEvent : UnityEvent { }
         [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
-        public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
-        void Press() { if (IsActive() && IsInteractable()) m_OnClick.Invoke(); }
-        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) Press(); }
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
+        public ButtonClickedEvent onClick => m_OnClick;
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable()) m_OnClick.Invoke(); }
     }
 
     // Keyboard editing runs in OnUpdateSelected, which the EventSystem sends to the selected field every frame.
-    public class InputField : Selectable, IUpdateSelectedHandler, ISelectHandler, IDeselectHandler, IPointerClickHandler
+    public class InputField : Selectable, IUpdateSelectedHandler, ISelectHandler, IDeselectHandler
     {
         [Serializable] public class OnChangeEvent : UnityEvent<string> { }
         [Serializable] public class SubmitEvent : UnityEvent<string> { }
@@ -119,8 +96,8 @@ namespace UnityEngine.UI
         public Graphic placeholder { get; set; }
         public bool isFocused => m_Focused;
         public bool wasCanceled { get; private set; }
-        public OnChangeEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public SubmitEvent onEndEdit { get => m_OnEndEdit; set => m_OnEndEdit = value; }
+        public OnChangeEvent onValueChanged => m_OnValueChanged;
+        public SubmitEvent onEndEdit => m_OnEndEdit;
         public string text { get => m_Text; set => SetText(value, true); }
         public void SetTextWithoutNotify(string input) => SetText(input, false);
 
@@ -165,36 +142,34 @@ namespace UnityEngine.UI
                 else if (k >= KeyCode.Keypad0 && k <= KeyCode.Keypad9) Append((char)('0' + (k - KeyCode.Keypad0)));
                 else if (k == KeyCode.Space) Append(' ');
             }
-            eventData.Use();
         }
         void Append(char c) { if (characterLimit <= 0 || m_Text.Length < characterLimit) SetText(m_Text + c, true); }
         void OnDisable() => DeactivateInputField();
     }
 
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IScrollHandler
+    public class ScrollRect : UIBehaviour
     {
-        public enum MovementType { Unrestricted = 0, Elastic = 1, Clamped = 2 }
+        // The content is always kept inside the view here (no elastic motion), as with Clamped.
+        public enum MovementType { Clamped = 2 }
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
-        public MovementType movementType { get; set; } = MovementType.Elastic;
+        public MovementType movementType { get; set; }
         public float scrollSensitivity { get; set; } = 1f;
-        public Vector2 velocity { get; set; }
-        public void StopMovement() => velocity = Vector2.zero;
+        // No inertia here, so nothing is moving.
+        public void StopMovement() { }
         RectTransform View => viewport != null ? viewport : (RectTransform)transform;
 
-        // The wheel moves the content (wheel up shows what is above), kept inside the view unless Unrestricted.
+        // The wheel moves the content (wheel up shows what is above), kept inside the view. Vertical scrolling is always on.
         public virtual void OnScroll(PointerEventData data)
         {
             if (!IsActive() || content == null) return;
             Vector2 delta = data.scrollDelta;
             delta.y *= -1;
-            if (vertical && !horizontal) { if (Math.Abs(delta.x) > Math.Abs(delta.y)) delta.y = delta.x; delta.x = 0; }
-            if (horizontal && !vertical) { if (Math.Abs(delta.y) > Math.Abs(delta.x)) delta.x = delta.y; delta.y = 0; }
+            if (!horizontal) { if (Math.Abs(delta.x) > Math.Abs(delta.y)) delta.y = delta.x; delta.x = 0; }
             Vector2 position = content.anchoredPosition + delta * scrollSensitivity;
-            if (movementType != MovementType.Unrestricted) position += Offset(position - content.anchoredPosition);
+            position += Offset(position - content.anchoredPosition);
             content.anchoredPosition = position;
         }
 
@@ -208,7 +183,7 @@ namespace UnityEngine.UI
             Vector2 offset = Vector2.zero;
             for (int axis = 0; axis < 2; axis++)
             {
-                if (axis == 0 ? !horizontal : !vertical) continue;
+                if (axis == 0 && !horizontal) continue;
                 float lo = (axis == 0 ? min.x : min.y) + (axis == 0 ? delta.x : delta.y), hi = (axis == 0 ? max.x : max.y) + (axis == 0 ? delta.x : delta.y);
                 float vlo = axis == 0 ? v.xMin : v.yMin, vhi = axis == 0 ? v.xMax : v.yMax, pivot = axis == 0 ? content.pivot.x : content.pivot.y;
                 float excess = (vhi - vlo) - (hi - lo);
@@ -221,9 +196,5 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Scrollbar : Selectable
-    {
-        public float value { get; set; }
-        public float size { get; set; } = 0.2f;
-    }
+    public class Scrollbar : Selectable { }
 }

@@ -5,7 +5,6 @@ using UnityEngine;
 public class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Container";
-    public Sprite m_bkg;
     public int m_width = 3;
     public int m_height = 2;
     private ZNetView m_nview;
@@ -19,7 +18,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = GetComponent<ZNetView>();
         if (m_nview == null) m_nview = GetComponentInParent<ZNetView>();
         if (m_nview != null) m_nview.Init();
-        m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
+        m_inventory = new Inventory(m_name, null, m_width, m_height);
         m_inventory.m_onChanged += OnContainerChanged;
         if (m_nview != null && m_nview.IsValid()) Load();
     }

@@ -6,9 +6,7 @@ using UnityEngine;
 
 public class Inventory
 {
-    private const int SaveVersion = 1;
     private string m_name;
-    private Sprite m_bkg;
     private int m_width;
     private int m_height;
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
@@ -18,7 +16,6 @@ public class Inventory
     public Inventory(string name, Sprite bkg, int w, int h)
     {
         m_name = name;
-        m_bkg = bkg;
         m_width = w;
         m_height = h;
     }
@@ -137,14 +134,11 @@ public class Inventory
 
     // The loader's path, like the game's: one saved stack by prefab name, at its saved cell when that is free.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private bool AddItem(string name, int stack, float durability, Vector2i pos, bool equipped, int quality, int variant, int worldLevel)
+    private bool AddItem(string name, int stack, Vector2i pos, int variant, int worldLevel)
     {
         GameObject prefab = ObjectDB.instance ? ObjectDB.instance.GetItemPrefab(name) : null;
         ItemDrop.ItemData item = FromPrefab(prefab, stack);
         if (item == null) { Debug.LogWarning("Failed to find item prefab " + name); return false; }
-        item.m_durability = durability;
-        item.m_equipped = equipped;
-        item.m_quality = quality;
         item.m_variant = variant;
         item.m_worldLevel = worldLevel;
         if (InGrid(pos.x, pos.y) && GetItemAt(pos.x, pos.y) == null) { item.m_gridPos = pos; m_inventory.Add(item); return true; }
@@ -220,7 +214,7 @@ public class Inventory
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public int StackAll(Inventory fromInventory, bool message = false)
+    public int StackAll(Inventory fromInventory)
     {
         if (fromInventory == null || fromInventory == this) return 0;
         int moved = 0;
@@ -244,16 +238,12 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save(ZPackage pkg)
     {
-        pkg.Write(SaveVersion);
         pkg.Write(m_inventory.Count);
         foreach (ItemDrop.ItemData item in m_inventory)
         {
             pkg.Write(item.m_dropPrefab != null ? item.m_dropPrefab.name : "");
             pkg.Write(item.m_stack);
-            pkg.Write(item.m_durability);
             pkg.Write(item.m_gridPos);
-            pkg.Write(item.m_equipped);
-            pkg.Write(item.m_quality);
             pkg.Write(item.m_variant);
             pkg.Write(item.m_worldLevel);
         }
@@ -262,21 +252,16 @@ public class Inventory
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Load(ZPackage pkg)
     {
-        int version = pkg.ReadInt();
         int count = pkg.ReadInt();
         m_inventory.Clear();
-        if (version != SaveVersion) { Debug.LogWarning("Unknown inventory version " + version); Changed(); return; }
         for (int i = 0; i < count; i++)
         {
             string name = pkg.ReadString();
             int stack = pkg.ReadInt();
-            float durability = pkg.ReadSingle();
             Vector2i pos = pkg.ReadVector2i();
-            bool equipped = pkg.ReadBool();
-            int quality = pkg.ReadInt();
             int variant = pkg.ReadInt();
             int worldLevel = pkg.ReadInt();
-            if (name != "") AddItem(name, stack, durability, pos, equipped, quality, variant, worldLevel);
+            if (name != "") AddItem(name, stack, pos, variant, worldLevel);
         }
         Changed();
     }
@@ -286,7 +271,7 @@ public class Inventory
 
     private static bool SameKind(ItemDrop.ItemData a, ItemDrop.ItemData b)
     {
-        if (a.m_shared.m_name != b.m_shared.m_name || a.m_quality != b.m_quality || a.m_worldLevel != b.m_worldLevel) return false;
+        if (a.m_shared.m_name != b.m_shared.m_name || a.m_worldLevel != b.m_worldLevel) return false;
         return a.m_dropPrefab == null || b.m_dropPrefab == null || a.m_dropPrefab.name == b.m_dropPrefab.name;
     }
 

@@ -306,7 +306,7 @@ public class InventoryGui : MonoBehaviour
         Inventory inventory = player.GetInventory();
         GameObject prefab = recipe.m_item.gameObject;
         if (!inventory.CanAddItem(prefab, recipe.m_amount)) return;
-        player.ConsumeResources(recipe.m_resources, 1);
+        player.ConsumeResources(recipe.m_resources);
         inventory.AddItem(prefab, recipe.m_amount);
         UpdateCraftingPanel(false);
     }
@@ -325,7 +325,7 @@ public class InventoryGui : MonoBehaviour
     private void OnStackAll()
     {
         if (!m_currentContainer || !Player.m_localPlayer) return;
-        m_currentContainer.GetInventory().StackAll(Player.m_localPlayer.GetInventory(), true);
+        m_currentContainer.GetInventory().StackAll(Player.m_localPlayer.GetInventory());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -4,39 +4,23 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-[Serializable]
-public struct Vector2i : IEquatable<Vector2i>
+public struct Vector2i
 {
     public int x;
     public int y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
-    public bool Equals(Vector2i other) => x == other.x && y == other.y;
-    public override bool Equals(object obj) => obj is Vector2i v && Equals(v);
-    public override int GetHashCode() => x * 7919 + y;
-    public static bool operator ==(Vector2i a, Vector2i b) => a.Equals(b);
-    public static bool operator !=(Vector2i a, Vector2i b) => !a.Equals(b);
-    public override string ToString() => "(" + x + ", " + y + ")";
 }
 
 public class ItemDrop : MonoBehaviour
 {
     public ItemData m_itemData = new ItemData();
 
-    private void Awake()
-    {
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(gameObject.name.Replace("(Clone)", "").Trim());
-    }
-
     [Serializable]
     public class ItemData
     {
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
         public int m_variant;
         public int m_worldLevel;
-        public bool m_equipped;
         public Vector2i m_gridPos;
         public GameObject m_dropPrefab;
         public SharedData m_shared = new SharedData();
@@ -52,10 +36,8 @@ public class ItemDrop : MonoBehaviour
 
         public enum ItemType
         {
-            None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
-            Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16,
-            Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23, Trinket = 24
+            Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7,
+            Ammo = 9, Legs = 11, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Shoulder = 17, Utility = 18, Tool = 19
         }
 
         [Serializable]
@@ -63,7 +45,7 @@ public class ItemDrop : MonoBehaviour
         {
             public string m_name = "";
             public string m_description = "";
-            public ItemType m_itemType = ItemType.Misc;
+            public ItemType m_itemType;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;
             public PieceTable m_buildPieces;
@@ -83,13 +65,12 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Max = 5, All = 100 }
+    public enum PieceCategory { Crafting = 1, Furniture = 4 }
 
     public Sprite m_icon;
     public string m_name = "";
     public string m_description = "";
     public PieceCategory m_category;
-    public CraftingStation m_craftingStation;
     public Requirement[] m_resources = new Requirement[0];
     public bool m_groundPiece;
     public bool m_groundOnly;
@@ -133,7 +114,6 @@ public class CraftingStation : MonoBehaviour, Hoverable, Interactable
     }
 
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
-    public int GetLevel() => 1;
 }
 
 public class ObjectDB : MonoBehaviour
@@ -159,13 +139,6 @@ public class ObjectDB : MonoBehaviour
         if (string.IsNullOrEmpty(name)) return null;
         foreach (GameObject item in m_items)
             if (item && item.name == name) return item;
-        return null;
-    }
-
-    public GameObject GetItemPrefab(int hash)
-    {
-        foreach (GameObject item in m_items)
-            if (item && item.name.GetStableHashCode() == hash) return item;
         return null;
     }
 }

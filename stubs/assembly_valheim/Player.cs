@@ -91,7 +91,7 @@ public class Player : Humanoid
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel, int amount = 1)
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel)
     {
         if (recipe == null) return false;
         if (discover)
@@ -104,7 +104,7 @@ public class Player : Humanoid
             if (resource == null || !resource.m_resItem) continue;
             string name = resource.m_resItem.m_itemData.m_shared.m_name;
             if (discover) { if (!m_knownMaterial.Contains(name)) return false; }
-            else if (m_inventory.CountItems(name) < resource.m_amount * amount) return false;
+            else if (m_inventory.CountItems(name) < resource.m_amount) return false;
         }
         return true;
     }
@@ -127,15 +127,14 @@ public class Player : Humanoid
     {
         CraftingStation required = recipe.m_craftingStation;
         if (!required) return true;
-        if (!m_currentStation || m_currentStation.m_name != required.m_name) return false;
-        return !checkLevel || m_currentStation.GetLevel() >= recipe.m_minStationLevel;
+        return m_currentStation && m_currentStation.m_name == required.m_name;
     }
 
-    public void ConsumeResources(Piece.Requirement[] requirements, int amount = 1)
+    public void ConsumeResources(Piece.Requirement[] requirements)
     {
         foreach (Piece.Requirement resource in requirements)
             if (resource != null && resource.m_resItem)
-                m_inventory.RemoveItem(resource.m_resItem.m_itemData.m_shared.m_name, resource.m_amount * amount);
+                m_inventory.RemoveItem(resource.m_resItem.m_itemData.m_shared.m_name, resource.m_amount);
     }
 }
 
@@ -148,8 +147,6 @@ public class PrivateArea : MonoBehaviour
 {
     private static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
     public float m_radius = 32f;
-    // Whether the local player is on this ward's permitted list.
-    public bool m_permitted;
 
     private void Awake() => m_allAreas.Add(this);
     private void OnDestroy() => m_allAreas.Remove(this);
@@ -158,7 +155,7 @@ public class PrivateArea : MonoBehaviour
     {
         foreach (PrivateArea area in m_allAreas)
         {
-            if (!area || !area.isActiveAndEnabled || area.m_permitted) continue;
+            if (!area || !area.isActiveAndEnabled) continue;
             Vector3 d = area.transform.position - point;
             d.y = 0f;
             if (d.magnitude <= area.m_radius + radius) return false;

@@ -29,45 +29,24 @@ public static class ZDOVars
 
 public class ZDO
 {
-    internal const long LocalSession = 1;
     private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-    private long m_owner = LocalSession;
 
     public uint DataRevision { get; set; }
-
-    public long GetOwner() => m_owner;
-    public void SetOwner(long uid) => m_owner = uid;
-    public bool IsOwner() => m_owner == LocalSession;
-    public void SetLocal() => m_owner = LocalSession;
 
     private void Put(int hash, object value) { m_values[hash] = value; DataRevision++; }
     private T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
 
-    public void Set(int hash, int value) => Put(hash, value);
-    public void Set(int hash, long value) => Put(hash, value);
-    public void Set(int hash, float value) => Put(hash, value);
-    public void Set(int hash, bool value) => Put(hash, value ? 1 : 0);
-    public void Set(int hash, string value) => Put(hash, value);
     public void Set(int hash, byte[] value) => Put(hash, value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
+    public void Set(string name, int value) => Put(name.GetStableHashCode(), value);
+    public void Set(string name, long value) => Put(name.GetStableHashCode(), value);
+    public void Set(string name, bool value) => Put(name.GetStableHashCode(), value);
+    public void Set(string name, string value) => Put(name.GetStableHashCode(), value);
 
-    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue ? 1 : 0) != 0;
-    public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => Get(hash, defaultValue);
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
-    public long GetLong(string name, long defaultValue = 0) => GetLong(name.GetStableHashCode(), defaultValue);
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
-    public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
-    public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
+    public int GetInt(string name, int defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
+    public long GetLong(string name, long defaultValue = 0) => Get(name.GetStableHashCode(), defaultValue);
+    public bool GetBool(string name, bool defaultValue = false) => Get(name.GetStableHashCode(), defaultValue);
+    public string GetString(string name, string defaultValue = "") => Get(name.GetStableHashCode(), defaultValue);
 }
 
 public class ZPackage
@@ -90,19 +69,11 @@ public class ZPackage
     }
 
     public void Write(int data) => m_writer.Write(data);
-    public void Write(long data) => m_writer.Write(data);
-    public void Write(float data) => m_writer.Write(data);
-    public void Write(bool data) => m_writer.Write(data);
     public void Write(string data) => m_writer.Write(data ?? "");
-    public void Write(byte[] data) { m_writer.Write(data.Length); m_writer.Write(data); }
     public void Write(Vector2i data) { m_writer.Write(data.x); m_writer.Write(data.y); }
 
     public int ReadInt() => m_reader.ReadInt32();
-    public long ReadLong() => m_reader.ReadInt64();
-    public float ReadSingle() => m_reader.ReadSingle();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public byte[] ReadByteArray() => m_reader.ReadBytes(m_reader.ReadInt32());
     public Vector2i ReadVector2i() => new Vector2i(m_reader.ReadInt32(), m_reader.ReadInt32());
 
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }

@@ -37,13 +37,6 @@ public class ZNetScene : MonoBehaviour
             if (prefab && prefab.name == name) return prefab;
         return null;
     }
-
-    public GameObject GetPrefab(int hash)
-    {
-        foreach (GameObject prefab in m_prefabs)
-            if (prefab && prefab.name.GetStableHashCode() == hash) return prefab;
-        return null;
-    }
 }
 
 public class ZNetView : MonoBehaviour
@@ -62,7 +55,8 @@ public class ZNetView : MonoBehaviour
     }
 
     public bool IsValid() => m_zdo != null;
-    public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership() { if (m_zdo != null && !m_zdo.IsOwner()) m_zdo.SetLocal(); }
+    // Every ZDO here is made by this client, so it owns each one.
+    public bool IsOwner() => m_zdo != null;
+    public void ClaimOwnership() { }
     public ZDO GetZDO() => m_zdo;
 }
