@@ -229,9 +229,9 @@ namespace ValheimBotanyPots
             }
             if (material.HasProperty("_Glossiness"))
             {
-                // Bench timber gets a fixed 0.09. Every other surface takes the value read as
-                // roughness.
-                material.SetFloat("_Glossiness", !isSilo && IsBenchTimber(name) ? 0.09f : roughness);
+                // Bench timber gets a fixed 0.09. Every other surface takes one minus the value read
+                // as roughness.
+                material.SetFloat("_Glossiness", !isSilo && IsBenchTimber(name) ? 0.09f : 1f - roughness);
             }
             if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", metallic);
             if (isSilo)

@@ -1884,7 +1884,7 @@ namespace ValheimBotanyPots
             {"Silver",3},{"SilverOre",3},{"WolfPelt",3},
             {"Barley",4},{"Flax",4},{"BlackMetal",4},{"BlackMetalScrap",4},
             {"YggdrasilWood",4},{"BlackMarble",4},{"Sap",4},{"Eitr",4},
-            {"FlametalNew",5},{"Blackwood",5},{"Frostwood",5},{"Gold",1}
+            {"FlametalNew",5},{"Blackwood",5},{"Frostwood",5},{"Gold",5}
         };
     }
 }

@@ -1086,6 +1086,7 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
         if (GetNativeDraggedSeed() != null) { OnUiSlotDropped(slot, ev); return; }
         if (pot.dragSourceSlot >= 0 && pot.dragSourceSlot != slot)
         { pot.MoveSeed(pot.dragSourceSlot, slot); pot.ClearSeedDrag(); pot.RefreshSeedPanel(); }
+        else if (!ev.dragging) pot.ClearSeedDrag();
     }
 
     internal static bool TryQuickSeedFromPlayer(InventoryGrid grid, ItemDrop.ItemData item)

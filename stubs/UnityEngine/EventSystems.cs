@@ -33,6 +33,7 @@ namespace UnityEngine.EventSystems
         public Vector2 position { get; set; }
         public Vector2 scrollDelta { get; set; }
         public InputButton button { get; set; }
+        public bool dragging { get; set; }
         public Camera pressEventCamera { get; }
         public RaycastResult pointerCurrentRaycast { get; set; }
     }

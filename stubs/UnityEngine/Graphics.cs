@@ -162,6 +162,7 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => m_values[name] = value;
         public Color GetColor(string name) => Get(name, name == "_Color" && HasProperty(name) ? Color.white : new Color(0, 0, 0, 0));
         public void SetFloat(string name, float value) => m_values[name] = value;
+        public float GetFloat(string name) => Get(name, 0f);
         public void SetTexture(string name, Texture value) => m_values[name] = value;
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         internal override Object CloneObject() => new Material(this);

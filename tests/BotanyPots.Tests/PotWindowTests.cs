@@ -146,6 +146,7 @@ namespace BotanyPots.Tests
             // Unity's order on release: up on the pressed slot, drop on the slot below, end drag on the pressed slot.
             BotanySeedUiSlot from = Slots[0], to = Slots[3];
             var release = Pointer(PointerEventData.InputButton.Left, to.Icon.gameObject);
+            release.dragging = true;
             from.OnPointerDown(Left);
             from.OnBeginDrag(Left);
             from.OnDrag(release);
@@ -158,6 +159,21 @@ namespace BotanyPots.Tests
             Assert.Equal(now, Zdo(pot).GetLong("botany.lastTicks"));
             Assert.Equal(now, Zdo(pot).GetLong("botany.lastTicks.v4.3"));
             Assert.Equal(0, Count(Wood) + Count(Stone));
+        }
+
+        [Fact]
+        public void A_click_on_a_planted_slot_leaves_no_drag_for_the_next_inventory_drop()
+        {
+            var pot = PlacePot();
+            Give(Wood, 1);
+            Give(Stone, 1);
+            Use(pot);
+            CtrlClick(() => ClickInGrid(Stone));
+            Slots[0].OnPointerDown(Left);
+            Slots[0].OnPointerUp(Left);
+            DropOnSlot(Wood, 2);
+            Assert.Equal(Stone, pot.ReadSeed(0));
+            Assert.Equal(Wood, pot.ReadSeed(2));
         }
 
         [Fact]

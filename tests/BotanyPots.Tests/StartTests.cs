@@ -76,6 +76,9 @@ namespace BotanyPots.Tests
             Assert.Equal((8, 10), (silo.m_width, silo.m_height));
             Assert.NotNull(silo.GetComponent<BotanySiloCollector>());
             Assert.Contains(Log, line => line.Contains("Loaded Blender model for botany_silo_v1"));
+            // The placeholder surface stores a roughness of 0.8: smoothness is one minus it.
+            Material surface = pieces["botany_silo_v1"].transform.Find("BotanyBlender_Silo/Placeholder").GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.Equal(0.2f, surface.GetFloat("_Glossiness"), 4);
             string[] annexes = { "bronze", "iron", "silver" };
             for (int tier = 0; tier < 3; tier++)
             {
