@@ -193,15 +193,15 @@ namespace ValheimBotanyPots
         /// Shared statics, read by other classes after Awake has bound them.
         /// </summary>
         internal static ConfigEntry<int> SecondsPerItem;
-        internal static ConfigEntry<int> MaxOutputItems;  // 0.3.9
-        // 0.3.13: internal shipping defaults. Use performance mode for normal
+        internal static ConfigEntry<int> MaxOutputItems;
+        // Internal shipping defaults. Use performance mode for normal
         // play and leave deep tracing off unless investigating a repro.
         internal static ConfigEntry<bool> PerfDiagnostics;
         internal static ConfigEntry<bool> DeepTraceEnabled;
         internal static ConfigEntry<int> DeepTraceMaxPerMinute;
         internal static ConfigEntry<float> DeepTraceUiInterval;
 
-        // 0.4.3: runtime discovery of modded resources. Registration remains stable
+        // Runtime discovery of modded resources. Registration remains stable
         // once created; Valheim recipes and Jotunn config cannot be cleanly removed.
         internal static ConfigEntry<bool> AutoScanEnabled;
         internal static ConfigEntry<int> UnknownModTier;
@@ -348,7 +348,7 @@ namespace ValheimBotanyPots
                     Piece catalogPiece = prefab.GetComponent<Piece>();
                     if (catalogPiece != null)
                     {
-                        // 0.4.5: copy only enabled mesh renderers into a
+                        // Copy only enabled mesh renderers into a
                         // standalone icon root, so hidden meshes stay out of
                         // the build-menu icon.
                         iconRoot = new GameObject(prefab.name + "_Icon");
@@ -500,8 +500,8 @@ namespace ValheimBotanyPots
                     Piece addition = prefab.GetComponent<Piece>();
                     addition.m_groundPiece = false;      // sit on the existing silo
                     addition.m_groundOnly = false;
-                    addition.m_notOnTiltingSurface = false;  // 0.4.0
-                    addition.m_noClipping = false;       // 0.4.0
+                    addition.m_notOnTiltingSurface = false;
+                    addition.m_noClipping = false;
                     WearNTear wear = prefab.GetComponent<WearNTear>();
                     if (wear != null) wear.m_noSupportWear = true;
                     BotanyFittings.SiloAnnex(prefab, tier);
@@ -541,7 +541,7 @@ namespace ValheimBotanyPots
             catch (Exception e) { Logger.LogError("Seed Chest registration failed: " + e); }
         }
 
-        // 0.4.1: remote board for pots; the cloned chest inventory is removed.
+        // Remote board for pots; the cloned chest inventory is removed.
         private void RegisterPotBoard()
         {
             try
@@ -658,13 +658,13 @@ namespace ValheimBotanyPots
             BotanyPrivatePot pot = prefab.AddComponent<BotanyPrivatePot>();
             pot.SeedSlotCapacity = slots;
             pot.PotDisplayName = displayName;
-            // 0.5.7: visible on the 0.5.1 Basic Pot as well as every tier.
+            // Seedlings show on the Basic Pot as well as every tier.
             Vector3[] fields = BotanyModels.Pot(prefab, pot);
             // BotanyModels.Pot returns the planting field positions that get seedlings.
             AddSaplingVisuals(prefab, fields);
         }
 
-        // 0.5.1: one inactive seedling copy per planting field, placed under
+        // One inactive seedling copy per planting field, placed under
         // the pot prefab in a BotanySaplings root.
         private void AddSaplingVisuals(GameObject prefab, Vector3[] fields)
         {
@@ -683,7 +683,7 @@ namespace ValheimBotanyPots
             // field's seedling starts hidden.
             first.SetActive(false);
             first.transform.SetParent(root.transform, false);
-            // 0.5.9: copy only meshes, their local TRS and their native
+            // Copy only meshes, their local TRS and their native
             // materials, so no sapling growth behaviour comes along. The
             // Beech_Sapling prefab itself remains untouched.
             if (CopyMeshTree(source.transform, first.transform, "BotanyGrowthMesh_", 1f) == 0 ||
@@ -704,7 +704,7 @@ namespace ValheimBotanyPots
                 copy.transform.localPosition = fields[i];
             }
         }
-        // 0.5.11: measure the copied meshes relative to the seedling root and
+        // Measure the copied meshes relative to the seedling root and
         // wrap them in one transform that removes their offset and scale.
         private static bool NormalizeCopiedSapling(Transform root)
         {
@@ -815,7 +815,7 @@ namespace ValheimBotanyPots
                 copy.AddComponent<MeshRenderer>().sharedMaterials = renderer.sharedMaterials;
                 ++count;
             }
-            // 0.6.2: skinned meshes are copied as static meshes as well.
+            // Skinned meshes are copied as static meshes as well.
             SkinnedMeshRenderer skinned = source.GetComponent<SkinnedMeshRenderer>();
             // A skinned mesh is drawn by a plain MeshRenderer, so it shows its stored pose without
             // bones or animation.
@@ -1057,7 +1057,7 @@ namespace ValheimBotanyPots
                            ". Seed Table: " + SeedTablePrefabName);
         }
 
-        // --- 0.4.3 automatic discovery for installed-after-creation mods ---
+        // --- Automatic discovery for installed-after-creation mods ---
         private void OnModItemsRegisteredMenu()
         {
             if (AutoScanEnabled != null && AutoScanEnabled.Value) ScanModResources(false);
@@ -1089,7 +1089,7 @@ namespace ValheimBotanyPots
         // Reject Valheim/worldgen container ingredients such as PT_* room tokens.
         // They may become ItemDrop prefabs in some mod/patch combinations, but are
         // not material tags from the procedural-dungeon content and contributed no
-        // obtainability evidence in the 0.6.0 runtime scan.
+        // obtainability evidence in a runtime scan.
         private static string TechnicalResourceReason(string prefab, ItemDrop item)
         {
             // For example, "PT_Room-A" normalizes to "pt_room_a" and is excluded as
@@ -1295,7 +1295,7 @@ namespace ValheimBotanyPots
             }
             catch (Exception e) { Logger.LogWarning("[AutoScan] Report write failed: " + e.Message); }
         }
-        // 0.6.23: a late/world registration pass can find recipes that did not
+        // A late/world registration pass can find recipes that did not
         // exist in the menu snapshot. Never replace stronger evidence with a LOW
         // estimate, but correct the paired ingredient of the seed recipe when
         // newly available recipe evidence identifies the right tier.
