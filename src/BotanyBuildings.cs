@@ -137,7 +137,7 @@ namespace ValheimBotanyPots
                 // One material per Surface, in Colors order, all with glossiness 0.14.
                 materials = BotanyBuildings.Colors.Select((color, i) =>
                 {
-                    Material m = new Material(shader) { name = "BotanyBuilding_" + ((Surface)i).ToString() };
+                    Material m = new Material(shader) { name = "BotanyBuilding_" + (Surface)i };
                     if (m.HasProperty("_Color")) m.SetColor("_Color", color);
                     if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", 0.14f);
                     return m;

@@ -15,10 +15,10 @@ namespace ValheimBotanyPots
         /// <summary>
         /// Only these method names are traced, with every overload of each.
         /// </summary>
-        private static readonly HashSet<string> Operations = new HashSet<string>(System.StringComparer.Ordinal)
+        private static readonly HashSet<string> Operations = new HashSet<string>(StringComparer.Ordinal)
         { "AddItem", "RemoveItem", "MoveItemToThis", "Changed", "Load", "Save", "RemoveAll", "RemoveOneItem" };
 
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (var m in typeof(Inventory).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
             {
@@ -51,7 +51,7 @@ namespace ValheimBotanyPots
             // Tracking is checked again because it can be switched off while the call runs.
             if (__state == null || !IsTracked(__instance)) return;
             var after = BotanyDeepTrace.Snapshot(__instance);
-            bool changed = !string.Equals(__state, after, System.StringComparison.Ordinal);
+            bool changed = !string.Equals(__state, after, StringComparison.Ordinal);
             // An unchanged snapshot is logged only for Changed, to record the event itself. Other
             // calls that changed nothing are dropped.
             if (!changed && __originalMethod.Name != "Changed") return;
@@ -67,9 +67,9 @@ namespace ValheimBotanyPots
         /// Keyed by instance ID and kept per thread, so a load on another thread cannot pick up
         /// this payload.
         /// </summary>
-        [System.ThreadStatic] private static Dictionary<int, byte[]> preLoadPayloads;
+        [ThreadStatic] private static Dictionary<int, byte[]> preLoadPayloads;
 
-        static System.Collections.Generic.IEnumerable<MethodBase> TargetMethods()
+        static IEnumerable<MethodBase> TargetMethods()
         {
             foreach (var m in typeof(Container).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 if (m.Name == "Load" && !m.IsAbstract && !m.ContainsGenericParameters) yield return m;
@@ -136,7 +136,7 @@ namespace ValheimBotanyPots
         /// Stops a recovery that re-enters this method on the same thread from starting a second
         /// one.
         /// </summary>
-        [System.ThreadStatic] private static bool recoveryInProgress;
+        [ThreadStatic] private static bool recoveryInProgress;
 
         private static object NewInventory(Container chest)
         {
@@ -181,7 +181,7 @@ namespace ValheimBotanyPots
             if (unowned == null) return "scratchCtorUnavailable";
             if (InvLoad == null) return "Inventory.Load(ZPackage) unavailable";
             // The bytes are cloned so parsing cannot alter the caller's array.
-            var package = System.Activator.CreateInstance(typeof(ZPackage), (byte[])bytes.Clone());
+            var package = new ZPackage((byte[])bytes.Clone());
             InvLoad.Invoke(unowned, new object[] { package });
             signature = Signature(unowned);
             return "len=" + bytes.Length + " " + signature;
@@ -191,7 +191,7 @@ namespace ValheimBotanyPots
         {
             signature = "unavailable";
             if (InvSave == null || GetPackageArray == null) return "Inventory.Save/GetArray unavailable";
-            var package = System.Activator.CreateInstance(typeof(ZPackage));
+            var package = new ZPackage();
             InvSave.Invoke(chest.GetInventory(), new object[] { package });
             return AttemptLoad(chest, GetPackageArray.Invoke(package, null) as byte[], out signature);
         }
@@ -305,7 +305,7 @@ namespace ValheimBotanyPots
 
     internal static class BotanyListAccessOriginTrace
     {
-        static System.Reflection.MethodBase TargetMethod()
+        static MethodBase TargetMethod()
         {
             return AccessTools.Method(typeof(Inventory), "GetAllItems", Type.EmptyTypes);
         }
@@ -326,9 +326,9 @@ namespace ValheimBotanyPots
                 var method = frame.GetMethod();
                 if (method == null || method.DeclaringType == null) continue;
                 string declaring = method.DeclaringType.FullName ?? "";
-                if (declaring.StartsWith("ValheimBotanyPots.", System.StringComparison.Ordinal)
-                    || declaring.StartsWith("HarmonyLib.", System.StringComparison.Ordinal)
-                    || declaring.StartsWith("System.", System.StringComparison.Ordinal))
+                if (declaring.StartsWith("ValheimBotanyPots.", StringComparison.Ordinal)
+                    || declaring.StartsWith("HarmonyLib.", StringComparison.Ordinal)
+                    || declaring.StartsWith("System.", StringComparison.Ordinal))
                     continue;
                 caller = declaring + "." + method.Name;
                 break;

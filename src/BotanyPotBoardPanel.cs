@@ -388,7 +388,7 @@ internal sealed partial class BotanyPotBoardPanel : MonoBehaviour
 			? Enumerable.Empty<KeyValuePair<string, int>>()
 			: inventory.GetAllItems().Where(static item => item != null && item.m_stack > 0)
 				.Select(static item => new { Id = BotanySeedChest.SeedId(item), item.m_stack })
-				.Where(static item => item.Id.Length > 0).GroupBy(static item => item.Id, System.StringComparer.OrdinalIgnoreCase)
+				.Where(static item => item.Id.Length > 0).GroupBy(static item => item.Id, StringComparer.OrdinalIgnoreCase)
 				.OrderBy(static group => BotanyPotsPlugin.GetSeedDisplayName(group.Key))
 				.Select(static group => new KeyValuePair<string, int>(group.Key, group.Sum(static item => item.m_stack)));
 
@@ -398,7 +398,7 @@ internal sealed partial class BotanyPotBoardPanel : MonoBehaviour
 	private static ItemDrop.ItemData? FindSeed(Inventory? source, string? id = null)
 		=> source?.GetAllItems().FirstOrDefault(item => item != null && item.m_stack > 0 &&
 			BotanySeedChest.SeedId(item) is { Length: > 0 } item2 &&
-			(id == null || string.Equals(item2, id, System.StringComparison.OrdinalIgnoreCase)));
+			(id == null || string.Equals(item2, id, StringComparison.OrdinalIgnoreCase)));
 
 	internal void QuickPlant(Inventory source, ItemDrop.ItemData item)
 	{
@@ -421,7 +421,7 @@ internal sealed partial class BotanyPotBoardPanel : MonoBehaviour
 			// Only the seed chest inventory or the local player's inventory may be drawn from. An
 			// empty slot passes the source as the last argument, an occupied one the seed chest
 			// inventory.
-			return !ReferenceEquals(source, drain) && !ReferenceEquals(source, ((Humanoid)Player.m_localPlayer)?.GetInventory()) ?
+			return !ReferenceEquals(source, drain) && !ReferenceEquals(source, Player.m_localPlayer?.GetInventory()) ?
 				false : pot.PlantRemotely(slot, source, item, previous, previous.Length == 0 ? source : drain); });
 	private bool Apply(BotanyPrivatePot pot, Func<bool> change)
 	{

@@ -432,7 +432,7 @@ public sealed class BotanyPotProduction : MonoBehaviour
         int measured = 0;
         foreach (var renderer in GetComponentsInChildren<Renderer>(true))
         {
-            if (renderer == null || ((Component)renderer).transform.IsChildOf(sapling)) continue;
+            if (renderer == null || renderer.transform.IsChildOf(sapling)) continue;
             var bounds = renderer.bounds;
             var extents = bounds.size;
             // Renderers with near-zero size are ignored.

@@ -1074,9 +1074,9 @@ namespace ValheimBotanyPots
             if (item == null || item.gameObject == null) return "";
             return item.gameObject.name.Replace("(Clone)", "").Trim();
         }
-        private static System.Collections.Generic.HashSet<string> GetCraftIngredients(IEnumerable<Recipe> recipes)
+        private static HashSet<string> GetCraftIngredients(IEnumerable<Recipe> recipes)
         {
-            var result = new System.Collections.Generic.HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (Recipe recipe in recipes)
             {
                 if (recipe == null || recipe.m_resources == null) continue;

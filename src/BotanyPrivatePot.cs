@@ -25,7 +25,7 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
 
     private ZNetView network;
     private Transform saplings;
-    private readonly Dictionary<string, int> outputs = new(System.StringComparer.Ordinal);
+    private readonly Dictionary<string, int> outputs = new(StringComparer.Ordinal);
     private bool initialized;
     private bool migrationFailed;
     private bool windowOpen;
@@ -53,12 +53,12 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
     private static GameObject hiddenCraftingPanel;
     private static bool craftingPreviouslyActive;
     private static float nextUiRefresh;
-    private static readonly System.Reflection.FieldInfo NativeCraftingPanel = AccessTools.Field(typeof(InventoryGui), "m_crafting");
-    private static readonly System.Reflection.FieldInfo NativeDraggedItem = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
-    private static readonly System.Reflection.FieldInfo NativeDragAmount = AccessTools.Field(typeof(InventoryGui), "m_dragAmount");
-    private static readonly System.Reflection.FieldInfo NativeDragInventory = AccessTools.Field(typeof(InventoryGui), "m_dragInventory");
-    private static readonly System.Reflection.MethodInfo NativeSetupDrag = AccessTools.Method(typeof(InventoryGui), "SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) });
-    private static readonly System.Reflection.MethodInfo NativeShow = FindNativeShow();
+    private static readonly FieldInfo NativeCraftingPanel = AccessTools.Field(typeof(InventoryGui), "m_crafting");
+    private static readonly FieldInfo NativeDraggedItem = AccessTools.Field(typeof(InventoryGui), "m_dragItem");
+    private static readonly FieldInfo NativeDragAmount = AccessTools.Field(typeof(InventoryGui), "m_dragAmount");
+    private static readonly FieldInfo NativeDragInventory = AccessTools.Field(typeof(InventoryGui), "m_dragInventory");
+    private static readonly MethodInfo NativeSetupDrag = AccessTools.Method(typeof(InventoryGui), "SetupDragItem", new[] { typeof(ItemDrop.ItemData), typeof(Inventory), typeof(int) });
+    private static readonly MethodInfo NativeShow = FindNativeShow();
     private float nextVisualUpdate;
     private static BotanyPrivatePot openPot;
     private static CursorLockMode previousLock;

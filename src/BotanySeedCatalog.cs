@@ -131,7 +131,7 @@ internal sealed class BotanySeedCatalog : MonoBehaviour
         Row(header, -3f, 27f, 2f, 2f);
         Image inputBackground = AddBackground(header.gameObject, new Color(.23f, .17f, .12f, 1f));
         search = header.gameObject.AddComponent<BotanySeedSearchField>();
-        ((Selectable)search).targetGraphic = inputBackground;
+        search.targetGraphic = inputBackground;
         search.characterLimit = 80;
         search.textComponent = MakeText(header, "", TextAnchor.MiddleLeft);
         Text hint = MakeText(header, BotanyLocalization.Text("search"), TextAnchor.MiddleLeft);
@@ -394,7 +394,7 @@ internal static class BotanySeedSearchHotkeys
     static class LegacyKeyNameQueries
     {
         static bool Prepare() => TargetMethods().Any();
-        static IEnumerable<System.Reflection.MethodBase> TargetMethods() => Queries(typeof(Input), typeof(string), IsKeyQuery);
+        static IEnumerable<MethodBase> TargetMethods() => Queries(typeof(Input), typeof(string), IsKeyQuery);
         static bool Prefix(string __0, ref bool __result)
         {
             if ((!IsTypingKeyName(__0) && !IsEditEndKeyName(__0)) || !BotanySeedCatalog.BlocksSearchHotkeys) return true;
@@ -406,7 +406,7 @@ internal static class BotanySeedSearchHotkeys
     static class GameActionQueries
     {
         static bool Prepare() => TargetMethods().Any();
-        static IEnumerable<System.Reflection.MethodBase> TargetMethods() => Queries(AccessTools.TypeByName("ZInput"), typeof(string), name => name == "GetButton" || name == "GetButtonDown" || name == "GetButtonUp");
+        static IEnumerable<MethodBase> TargetMethods() => Queries(AccessTools.TypeByName("ZInput"), typeof(string), name => name == "GetButton" || name == "GetButtonDown" || name == "GetButtonUp");
         static bool Prefix(string __0, ref bool __result)
         {
             // Names starting with "Joy" pass through. Every other named action is blocked while

@@ -164,7 +164,7 @@ public sealed class BotanySiloCollector : MonoBehaviour
         // Integrated into an existing chest panel: no stored panel state, position, keyboard capture or
         // combat-family Esc cleanup is owned by this local UI.
         nextUiRefresh = 0f;
-        UnityEngine.Debug.Log($"[Botany Silo/UI v0.7.25] header mounted on real container panel panelWidth={parent.rect.width} localTitleCenter={titleCenterInParent}");
+        Debug.Log($"[Botany Silo/UI v0.7.25] header mounted on real container panel panelWidth={parent.rect.width} localTitleCenter={titleCenterInParent}");
     }
 
     private static TMP_Text SiloHeaderLabel(TMP_Text labelTemplate, string name, RectTransform parent,
@@ -326,11 +326,11 @@ public sealed class BotanySiloCollector : MonoBehaviour
                 if (SaveContainer != null)
                     SaveContainer.Invoke(storage, null);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
-                UnityEngine.Debug.LogWarning("[Botany Silo] save: " + ex.Message);
+                Debug.LogWarning("[Botany Silo] save: " + ex.Message);
             }
-            UnityEngine.Debug.Log("[Botany Silo] Collected " + collected + " items from private pots");
+            Debug.Log("[Botany Silo] Collected " + collected + " items from private pots");
         }
     }
 }
