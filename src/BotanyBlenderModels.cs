@@ -213,12 +213,12 @@ namespace ValheimBotanyPots
             {
                 name = "BotanyBlender_" + name
             };
-            bool isBench = !isSilo && IsBenchTimber(name);
+            bool isTimber = !isSilo && IsBenchTimber(name);
             // On the bench, the colour is baked into a generated albedo texture, and _Color is set
             // to white so the colour is not applied twice.
             if (!isSilo && material.HasProperty("_MainTex"))
             {
-                material.SetTexture("_MainTex", CreateBenchAlbedo(name, color, isBench));
+                material.SetTexture("_MainTex", CreateBenchAlbedo(name, color, isTimber));
                 if (material.HasProperty("_Color")) material.SetColor("_Color", Color.white);
             }
             else if (material.HasProperty("_Color"))
@@ -231,7 +231,7 @@ namespace ValheimBotanyPots
             {
                 // Bench timber gets a fixed 0.09. Every other surface takes one minus the value read
                 // as roughness.
-                material.SetFloat("_Glossiness", !isSilo && IsBenchTimber(name) ? 0.09f : 1f - roughness);
+                material.SetFloat("_Glossiness", isTimber ? 0.09f : 1f - roughness);
             }
             if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", metallic);
             if (isSilo)

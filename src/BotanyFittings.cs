@@ -22,7 +22,7 @@ internal static class BotanyFittings
     }
     static Material[] BronzeAnnex(Transform root, MeshRenderer beam, MeshRenderer post)
     {
-        Material[] legTim = Tinted(post, new Color(.89f, .65f, .4f));
+        Material[] stave = Tinted(post, new Color(.89f, .65f, .4f));
         Material[] bronze = Tinted(beam, new Color(1f, .62f, .27f));
         Material[] green = Tinted(beam, new Color(.36f, .76f, .62f));
         BotanyNativeBench.Place(beam, root, "Wooden plinth", new Vector3(0f, .085f, 0f), new Vector3(1.04f, .17f, 1.04f), 0f, false, false, null);
@@ -31,7 +31,7 @@ internal static class BotanyFittings
         {
             float yaw = i * 36f;
             Vector3 outward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
-            BotanyNativeBench.Place(post, root, "Rounded stave", outward * .476f + Vector3.up * .88f, new Vector3(.327f, 1.46f, .115f), yaw, true, false, legTim);
+            BotanyNativeBench.Place(post, root, "Rounded stave", outward * .476f + Vector3.up * .88f, new Vector3(.327f, 1.46f, .115f), yaw, true, false, stave);
             foreach (float y in new[] { .32f, .83f, 1.36f }) BotanyNativeBench.Place(beam, root, "Bronze hoop", outward * .537f + Vector3.up * y, new Vector3(.36f, .105f, .083f), yaw, false, false, bronze);
             for (int tier = 0; tier < 3; tier++)
             {
@@ -46,44 +46,44 @@ internal static class BotanyFittings
     }
     static Material[] IronAnnex(Transform root, MeshRenderer beam, MeshRenderer post, MeshRenderer floor)
     {
-        Material[] lidTim = Tinted(floor, new Color(.56f, .57f, .38f));
-        Material[] p4Tims = Tinted(beam, new Color(.52f, .56f, .61f));
-        Material[] legTim = Tinted(post, new Color(.67f, .7f, .71f));
-        BotanyNativeBench.Place(floor, root, "Low square iron bin", new Vector3(0f, .12f, 0f), new Vector3(1.03f, .24f, 1.03f), 0f, false, true, lidTim);
+        Material[] planks = Tinted(floor, new Color(.56f, .57f, .38f));
+        Material[] iron = Tinted(beam, new Color(.52f, .56f, .61f));
+        Material[] brace = Tinted(post, new Color(.67f, .7f, .71f));
+        BotanyNativeBench.Place(floor, root, "Low square iron bin", new Vector3(0f, .12f, 0f), new Vector3(1.03f, .24f, 1.03f), 0f, false, true, planks);
         for (int i = 0; i < 4; i++)
         {
             float yaw = i * 90f;
             Vector3 outward = Quaternion.Euler(0f, yaw, 0f) * Vector3.forward;
             // The wall is placed with yaw 0 and then given a new rotation: the floor plank is
             // tipped 90° on X to stand upright, then turned to this side's yaw.
-            BotanyNativeBench.Place(floor, root, "Square plank wall", outward * .45f + Vector3.up * .73f, new Vector3(.92f, .13f, 1.07f), 0f, false, true, lidTim).localRotation = Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(90f, 0f, 0f);
-            foreach (float y in new[] { .26f, 1.24f }) BotanyNativeBench.Place(beam, root, "Heavy iron rail", outward * .488f + Vector3.up * y, new Vector3(1.02f, .125f, .12f), yaw, false, false, p4Tims);
+            BotanyNativeBench.Place(floor, root, "Square plank wall", outward * .45f + Vector3.up * .73f, new Vector3(.92f, .13f, 1.07f), 0f, false, true, planks).localRotation = Quaternion.Euler(0f, yaw, 0f) * Quaternion.Euler(90f, 0f, 0f);
+            foreach (float y in new[] { .26f, 1.24f }) BotanyNativeBench.Place(beam, root, "Heavy iron rail", outward * .488f + Vector3.up * y, new Vector3(1.02f, .125f, .12f), yaw, false, false, iron);
         }
         foreach (float x in new[] { -.49f, .49f }) foreach (float z in new[] { -.49f, .49f })
-            BotanyNativeBench.Place(post, root, "Corner brace", new Vector3(x, .75f, z), new Vector3(.13f, 1.39f, .13f), 0f, true, false, legTim);
-        BotanyNativeBench.Place(floor, root, "Flat mossy lid", new Vector3(0f, 1.43f, 0f), new Vector3(1.11f, .14f, 1.11f), 0f, false, true, lidTim);
-        foreach (float u in new[] { -.34f, 0, .34f }) BotanyNativeBench.Place(beam, root, "Iron lid strap", new Vector3(u, 1.51f, 0f), new Vector3(1.07f, .075f, .105f), 90f, false, false, p4Tims);
-        return p4Tims;
+            BotanyNativeBench.Place(post, root, "Corner brace", new Vector3(x, .75f, z), new Vector3(.13f, 1.39f, .13f), 0f, true, false, brace);
+        BotanyNativeBench.Place(floor, root, "Flat mossy lid", new Vector3(0f, 1.43f, 0f), new Vector3(1.11f, .14f, 1.11f), 0f, false, true, planks);
+        foreach (float u in new[] { -.34f, 0, .34f }) BotanyNativeBench.Place(beam, root, "Iron lid strap", new Vector3(u, 1.51f, 0f), new Vector3(1.07f, .075f, .105f), 90f, false, false, iron);
+        return iron;
     }
     static Material[] SilverAnnex(Transform root, MeshRenderer beam, MeshRenderer post, MeshRenderer floor, MeshRenderer stone)
     {
-        Material[] bodyTim = Tinted(stone, new Color(.87f, .91f, 1f));
-        Material[] roofTim = Tinted(floor, new Color(.4f, .54f, .77f));
-        Material[] trimTim = Tinted(beam, new Color(.85f, .94f, 1f));
-        Material[] legTim = Tinted(post, new Color(.85f, .94f, 1f));
-        BotanyNativeBench.Place(stone, root, "Pale stone base", new Vector3(0f, .19f, 0f), new Vector3(1.08f, .38f, 1.04f), 0f, false, true, bodyTim);
-        BotanyNativeBench.Place(stone, root, "Stone hopper", new Vector3(0f, .82f, 0f), new Vector3(.81f, .95f, .83f), 0f, false, true, bodyTim);
-        foreach (float x in new[] { -.4f, .4f }) BotanyNativeBench.Place(post, root, "Silver upright", new Vector3(x, .92f, .423f), new Vector3(.105f, 1.09f, .11f), 0f, true, false, legTim);
-        BotanyNativeBench.Place(stone, root, "Roof seat", new Vector3(0f, 1.37f, 0f), new Vector3(1.02f, .2f, 1.01f), 0f, false, true, bodyTim);
+        Material[] body = Tinted(stone, new Color(.87f, .91f, 1f));
+        Material[] roof = Tinted(floor, new Color(.4f, .54f, .77f));
+        Material[] trim = Tinted(beam, new Color(.85f, .94f, 1f));
+        Material[] upright = Tinted(post, new Color(.85f, .94f, 1f));
+        BotanyNativeBench.Place(stone, root, "Pale stone base", new Vector3(0f, .19f, 0f), new Vector3(1.08f, .38f, 1.04f), 0f, false, true, body);
+        BotanyNativeBench.Place(stone, root, "Stone hopper", new Vector3(0f, .82f, 0f), new Vector3(.81f, .95f, .83f), 0f, false, true, body);
+        foreach (float x in new[] { -.4f, .4f }) BotanyNativeBench.Place(post, root, "Silver upright", new Vector3(x, .92f, .423f), new Vector3(.105f, 1.09f, .11f), 0f, true, false, upright);
+        BotanyNativeBench.Place(stone, root, "Roof seat", new Vector3(0f, 1.37f, 0f), new Vector3(1.02f, .2f, 1.01f), 0f, false, true, body);
         // Gable planks narrow as they rise: widths .75, .52, .29 at heights 1.59, 1.73, 1.87, one
         // stack at each end.
         foreach (float z in new[] { -.47f, .47f }) for (int s = 0; s < 3; s++)
-            BotanyNativeBench.Place(beam, root, "Gable plank", new Vector3(0f, 1.59f + s * .14f, z), new Vector3(.75f - s * .23f, .15f, .085f), 0f, false, false, trimTim);
+            BotanyNativeBench.Place(beam, root, "Gable plank", new Vector3(0f, 1.59f + s * .14f, z), new Vector3(.75f - s * .23f, .15f, .085f), 0f, false, false, trim);
         // The two roof halves tilt in opposite directions: the left half (x −.27) gets +51° and
         // the right half gets −51°.
-        foreach (int side in new[] { -1, 1 }) BotanyNativeBench.Place(floor, root, "High slate roof", new Vector3(side * .27f, 1.74f, 0f), new Vector3(.8f, .11f, 1.14f), 0f, false, true, roofTim).localRotation = Quaternion.Euler(0, 0, -side * 51f);
-        BotanyNativeBench.Place(beam, root, "Silver roof ridge", new Vector3(0f, 2.06f, 0f), new Vector3(1.17f, .12f, .14f), 90f, false, false, trimTim);
-        return trimTim;
+        foreach (int side in new[] { -1, 1 }) BotanyNativeBench.Place(floor, root, "High slate roof", new Vector3(side * .27f, 1.74f, 0f), new Vector3(.8f, .11f, 1.14f), 0f, false, true, roof).localRotation = Quaternion.Euler(0, 0, -side * 51f);
+        BotanyNativeBench.Place(beam, root, "Silver roof ridge", new Vector3(0f, 2.06f, 0f), new Vector3(1.17f, .12f, .14f), 90f, false, false, trim);
+        return trim;
     }
     internal static void SeedChest(GameObject prefab, Container container)
     {

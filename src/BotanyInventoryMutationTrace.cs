@@ -246,10 +246,10 @@ namespace ValheimBotanyPots
                     BotanyDeepTrace.Log("LOAD_RECOVERY_MISMATCH", "pot=" + chest.name + " expected=" + expected + " actual=" + actual + " rolledBack=True");
                     return;
                 }
-                var zn = chest.GetComponent<ZNetView>();
+                var view = chest.GetComponent<ZNetView>();
                 // Only the owning peer persists the restored contents; other peers keep them in
                 // memory only.
-                if (zn != null && zn.IsValid() && zn.IsOwner())
+                if (view != null && view.IsValid() && view.IsOwner())
                 {
                     var containerSave = AccessTools.Method(typeof(Container), "Save", Type.EmptyTypes);
                     if (containerSave != null) containerSave.Invoke(chest, null);

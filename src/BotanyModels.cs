@@ -213,11 +213,11 @@ internal static class BotanyModels
             // always gets the material of used[i]. Only finishes that have faces appear, because
             // Mesh reads faces[finish] directly.
             Finish[] used = faces.Keys.OrderBy(f => f).ToArray();
-            GameObject item = new GameObject("BotanyModel_" + design);
-            item.transform.SetParent(prefab.transform, false);
-            item.layer = prefab.layer;
-            MeshRenderer renderer = item.AddComponent<MeshRenderer>();
-            item.AddComponent<MeshFilter>().sharedMesh = Mesh(design, used);
+            GameObject modelObject = new GameObject("BotanyModel_" + design);
+            modelObject.transform.SetParent(prefab.transform, false);
+            modelObject.layer = prefab.layer;
+            MeshRenderer renderer = modelObject.AddComponent<MeshRenderer>();
+            modelObject.AddComponent<MeshFilter>().sharedMesh = Mesh(design, used);
             renderer.sharedMaterials = used.Select(f => palette[(int)f]).ToArray();
 
             // The new colliders take the layer of the first enabled, solid collider whose own

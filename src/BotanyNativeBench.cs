@@ -125,22 +125,22 @@ namespace ValheimBotanyPots
         internal static Transform Place(MeshRenderer source, Transform parent, string label, Vector3 center, Vector3 size, float yaw = 0f, bool upright = false, bool horizontalPanel = false, Material[] materials = null)
         {
             var mesh = source.GetComponent<MeshFilter>().sharedMesh;
-            var b = mesh.bounds;
+            var bounds = mesh.bounds;
             Quaternion alignment;
             // Orientation depends on the label text, so renaming a label changes how its piece
             // lies.
             if (horizontalPanel || label == "Planked counter" || label.EndsWith("shelf", StringComparison.Ordinal))
             {
-                alignment = FloorOrientation(b.size);
+                alignment = FloorOrientation(bounds.size);
             }
             else
             {
-                alignment = LongAxisOrientation(b.size, upright || label == "Front leg" || label == "Rear upright");
+                alignment = LongAxisOrientation(bounds.size, upright || label == "Front leg" || label == "Rear upright");
             }
             // Rotation can flip component signs, so the extents are made positive.
-            var size2 = Abs(alignment * b.size);
+            var alignedSize = Abs(alignment * bounds.size);
             // The 0.001 floor avoids dividing by zero on a flat mesh.
-            var scale = V(size.x / Mathf.Max(.001f, size2.x), size.y / Mathf.Max(.001f, size2.y), size.z / Mathf.Max(.001f, size2.z));
+            var scale = V(size.x / Mathf.Max(.001f, alignedSize.x), size.y / Mathf.Max(.001f, alignedSize.y), size.z / Mathf.Max(.001f, alignedSize.z));
             var wrapper = new GameObject(label) { layer = parent.gameObject.layer };
             wrapper.transform.SetParent(parent, false);
             wrapper.transform.localPosition = center;
@@ -151,7 +151,7 @@ namespace ValheimBotanyPots
             mounted.transform.localRotation = alignment;
             // Moves the rotated bounds center to the wrapper origin, so center marks the middle of
             // the mesh.
-            mounted.transform.localPosition = -(alignment * b.center);
+            mounted.transform.localPosition = -(alignment * bounds.center);
             mounted.AddComponent<MeshFilter>().sharedMesh = mesh;
             var target = mounted.AddComponent<MeshRenderer>();
             target.sharedMaterials = materials ?? source.sharedMaterials;

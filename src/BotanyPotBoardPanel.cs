@@ -397,8 +397,8 @@ internal sealed partial class BotanyPotBoardPanel : MonoBehaviour
 	/// </summary>
 	private static ItemDrop.ItemData? FindSeed(Inventory? source, string? id = null)
 		=> source?.GetAllItems().FirstOrDefault(item => item != null && item.m_stack > 0 &&
-			BotanySeedChest.SeedId(item) is { Length: > 0 } item2 &&
-			(id == null || string.Equals(item2, id, StringComparison.OrdinalIgnoreCase)));
+			BotanySeedChest.SeedId(item) is { Length: > 0 } seedId &&
+			(id == null || string.Equals(seedId, id, StringComparison.OrdinalIgnoreCase)));
 
 	internal void QuickPlant(Inventory source, ItemDrop.ItemData item)
 	{
@@ -417,12 +417,12 @@ internal sealed partial class BotanyPotBoardPanel : MonoBehaviour
 	}
 
 	private bool Plant(BotanyPrivatePot pot, int slot, string previous, Inventory source, ItemDrop.ItemData item)
-		=> Apply(pot, () => { Inventory? drain = board.SeedInventory;
+		=> Apply(pot, () => { Inventory? seedInventory = board.SeedInventory;
 			// Only the seed chest inventory or the local player's inventory may be drawn from. An
 			// empty slot passes the source as the last argument, an occupied one the seed chest
 			// inventory.
-			return !ReferenceEquals(source, drain) && !ReferenceEquals(source, Player.m_localPlayer?.GetInventory()) ?
-				false : pot.PlantRemotely(slot, source, item, previous, previous.Length == 0 ? source : drain); });
+			return !ReferenceEquals(source, seedInventory) && !ReferenceEquals(source, Player.m_localPlayer?.GetInventory()) ?
+				false : pot.PlantRemotely(slot, source, item, previous, previous.Length == 0 ? source : seedInventory); });
 	private bool Apply(BotanyPrivatePot pot, Func<bool> change)
 	{
 		// The change is not invoked without permission. A success also closes the picker, and the

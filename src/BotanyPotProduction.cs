@@ -31,7 +31,7 @@ public sealed class BotanyPotProduction : MonoBehaviour
     private bool producingTick;
     private bool loggedSaveMethodMissing;
     private bool loggedFirstSave;
-    private string lastObservedInventory;
+    private string lastObservedSnapshot;
     private Inventory lastObservedInstance;
     private const string OutputAuthorityKey = "botany.outputAuthority.v1";
     private readonly Dictionary<string, int> authorizedOutputLedger = new Dictionary<string, int>(StringComparer.Ordinal);
@@ -244,11 +244,11 @@ public sealed class BotanyPotProduction : MonoBehaviour
             if (before != null) before.TryGetValue(item.Key, out beforeCount);
             int actualDelta = Math.Max(0, item.Value - beforeCount);
             if (actualDelta == 0) continue;
-            int repaired = Math.Min(actualDelta, remaining);
+            int credited = Math.Min(actualDelta, remaining);
             authorizedOutputLedger.TryGetValue(item.Key, out int ledger);
-            authorizedOutputLedger[item.Key] = ledger + repaired;
+            authorizedOutputLedger[item.Key] = ledger + credited;
             outputAuthorityDirty = true;
-            remaining -= repaired;
+            remaining -= credited;
         }
     }
 
@@ -319,10 +319,10 @@ public sealed class BotanyPotProduction : MonoBehaviour
         if (!BotanyDeepTrace.Enabled) { lastObservedInstance = inv; return; }
         string snap = BotanyDeepTrace.Snapshot(inv);
         // A transition is logged only after a first snapshot exists.
-        if (lastObservedInventory != null && (!ReferenceEquals(lastObservedInstance, inv) || lastObservedInventory != snap))
-            BotanyDeepTrace.Log("POT_INVENTORY_TRANSITION", $"old={lastObservedInventory} new={snap} instanceReplaced={!ReferenceEquals(lastObservedInstance, inv)} {BotanyDeepTrace.Pot(this)}");
+        if (lastObservedSnapshot != null && (!ReferenceEquals(lastObservedInstance, inv) || lastObservedSnapshot != snap))
+            BotanyDeepTrace.Log("POT_INVENTORY_TRANSITION", $"old={lastObservedSnapshot} new={snap} instanceReplaced={!ReferenceEquals(lastObservedInstance, inv)} {BotanyDeepTrace.Pot(this)}");
         var oldInv = lastObservedInstance;
-        lastObservedInventory = snap;
+        lastObservedSnapshot = snap;
         lastObservedInstance = inv;
         if (inv != null && !ManagedOutputInventories.Contains(inv))
         {
@@ -434,9 +434,9 @@ public sealed class BotanyPotProduction : MonoBehaviour
         {
             if (renderer == null || renderer.transform.IsChildOf(sapling)) continue;
             var bounds = renderer.bounds;
-            var extents = bounds.size;
+            var size = bounds.size;
             // Renderers with near-zero size are ignored.
-            if (extents.sqrMagnitude <= 0.0000001f) continue;
+            if (size.sqrMagnitude <= 0.0000001f) continue;
 
             float top = transform.InverseTransformPoint(new Vector3(bounds.center.x, bounds.max.y, bounds.center.z)).y;
             // Tops outside -0.05 to 1.5 in local space are ignored.

@@ -56,8 +56,8 @@ namespace ValheimBotanyPots
             /// </summary>
             public string SourceId = "vanilla";
             public string SourceName = "Valheim";
-            public SeedDef(string crop, string displayName, params string[] ingredients)
-            { Crop = crop; GermanName = displayName; Ingredients = ingredients; }
+            public SeedDef(string crop, string germanName, params string[] ingredients)
+            { Crop = crop; GermanName = germanName; Ingredients = ingredients; }
         }
         /// <summary>
         /// Raised after every registration pass that may add seeds, so consumers can notice catalog
@@ -876,14 +876,14 @@ namespace ValheimBotanyPots
                         // Texture rows start at the bottom, so the badge centred at (51, 12) sits
                         // near the lower right corner of the icon.
                         float dx = x - 51, dy = y - 12;
-                        float radius = dx * dx + dy * dy;
+                        float distanceSquared = dx * dx + dy * dy;
                         Color32 color;
                         // Squared distances: up to 112 (about 10.6 px) is the dark fill, and up to
                         // 139 (about 11.8 px) is the light ring. Pixels beyond that are left
                         // unchanged.
-                        if (radius <= 112f)
+                        if (distanceSquared <= 112f)
                             color = new Color32(42, 32, 19, 235);
-                        else if (radius <= 139f)
+                        else if (distanceSquared <= 139f)
                             color = new Color32(212, 166, 81, 240);
                         else
                             continue;
@@ -919,7 +919,7 @@ namespace ValheimBotanyPots
             }
             catch (Exception iconError)
             {
-                InstanceLogIconFailure(seedPrefab, iconError.Message);
+                LogIconFailure(seedPrefab, iconError.Message);
                 // On success the texture is owned by the returned sprite. It is only destroyed
                 // here, when no sprite was made.
                 if (output != null) UnityEngine.Object.Destroy(output);
@@ -959,7 +959,7 @@ namespace ValheimBotanyPots
                 (byte)(outAlpha * 255f));
         }
         
-        private void InstanceLogIconFailure(string seed, string message)
+        private void LogIconFailure(string seed, string message)
         {
             Logger.LogWarning("[SeedIcons] Fallback for " + seed + ": " + message);
         }
@@ -1326,10 +1326,10 @@ namespace ValheimBotanyPots
             // This relies on the layout that ScanModResources builds: requirement 0 is the crop
             // itself and requirement 1 is the tier support material. The live recipe is edited in
             // place, so players see the new cost without the item being registered again.
-            Piece.Requirement support_requirement = seedItem.Recipe.Recipe.m_resources[1];
-            if (support_requirement == null) return false;
-            support_requirement.m_resItem = supportPrefab.GetComponent<ItemDrop>();
-            support_requirement.m_amount = stage * 3;
+            Piece.Requirement supportRequirement = seedItem.Recipe.Recipe.m_resources[1];
+            if (supportRequirement == null) return false;
+            supportRequirement.m_resItem = supportPrefab.GetComponent<ItemDrop>();
+            supportRequirement.m_amount = stage * 3;
             // Ingredients[2] and [3] mirror requirement 1, so the scan report and any later
             // BindSeedRecipe call stay in line with the edited recipe.
             def.Ingredients[2] = support;

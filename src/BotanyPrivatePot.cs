@@ -221,11 +221,11 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
 
         // True when this pot's window is not the one showing. Using the open pot again only closes
         // it.
-        var wasOpen = openPot != this || !windowOpen;
+        var shouldOpen = openPot != this || !windowOpen;
         // ClosePot restores the cursor from the saved statics before they are overwritten for the
         // new window.
         if (openPot != null) ClosePot();
-        if (wasOpen)
+        if (shouldOpen)
         {
             // Saved before the window changes the cursor, so closing restores the player's own
             // cursor state.
@@ -767,7 +767,7 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
             field = AccessTools.Field(typeof(InventoryGui), "m_containerPanel");
             value = field != null ? field.GetValue(gui) : null;
         }
-        return value is GameObject go1 ? go1.GetComponent<RectTransform>() : value is Component c1 ? c1.GetComponent<RectTransform>() : null;
+        return value is GameObject go ? go.GetComponent<RectTransform>() : value is Component component ? component.GetComponent<RectTransform>() : null;
     }
 
     private static Image NativeContainerBackground(RectTransform panel)

@@ -333,11 +333,11 @@ internal sealed class BotanySeedSearchField : InputField
 {
     public override void OnUpdateSelected(BaseEventData eventData)
     {
-        bool visible = isFocused;
+        bool wasFocused = isFocused;
         base.OnUpdateSelected(eventData);
-        var event_system = EventSystem.current;
-        if (visible && !isFocused && event_system != null && event_system.currentSelectedGameObject == gameObject)
-            event_system.SetSelectedGameObject(null);
+        var eventSystem = EventSystem.current;
+        if (wasFocused && !isFocused && eventSystem != null && eventSystem.currentSelectedGameObject == gameObject)
+            eventSystem.SetSelectedGameObject(null);
     }
 }
 
@@ -372,9 +372,9 @@ internal static class BotanySeedSearchHotkeys
         foreach (MethodInfo method in AccessTools.GetDeclaredMethods(type))
         {
             if (method.ReturnType != typeof(bool) || !matchName(method.Name)) continue;
-            ParameterInfo[] values = method.GetParameters();
+            ParameterInfo[] parameters = method.GetParameters();
             // Methods without a body cannot be patched.
-            if (values.Length > 0 && values[0].ParameterType == firstParameter && method.GetMethodBody() != null) yield return method;
+            if (parameters.Length > 0 && parameters[0].ParameterType == firstParameter && method.GetMethodBody() != null) yield return method;
         }
     }
 

@@ -125,10 +125,10 @@ namespace ValheimBotanyPots
             // a slot is redrawn only when the pot's installed seed differs from what is shown.
             for (int i = 0; i < icons.Count; i++)
             {
-                string sourceItem = pot.GetInstalledSeed(i);
-                if (sourceItem != displayedSeeds[i])
+                string installedSeed = pot.GetInstalledSeed(i);
+                if (installedSeed != displayedSeeds[i])
                 {
-                    displayedSeeds[i] = sourceItem;
+                    displayedSeeds[i] = installedSeed;
                     RefreshSlot(i);
                 }
             }
@@ -811,22 +811,22 @@ namespace ValheimBotanyPots
             }
 
             // With no pot an empty name is used, which leaves the slot without an icon.
-            string sourceItem = openPot != null ? openPot.GetInstalledSeed(slot) : "";
-            Sprite image = null;
-            if (!string.IsNullOrEmpty(sourceItem) && ObjectDB.instance != null)
+            string installedSeed = openPot != null ? openPot.GetInstalledSeed(slot) : "";
+            Sprite sprite = null;
+            if (!string.IsNullOrEmpty(installedSeed) && ObjectDB.instance != null)
             {
-                GameObject prefab = ObjectDB.instance.GetItemPrefab(sourceItem);
+                GameObject prefab = ObjectDB.instance.GetItemPrefab(installedSeed);
                 ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
                 if (drop != null && drop.m_itemData.m_shared.m_icons != null && drop.m_itemData.m_shared.m_icons.Length > 0)
                 {
-                    image = drop.m_itemData.m_shared.m_icons[0];
+                    sprite = drop.m_itemData.m_shared.m_icons[0];
                 }
             }
 
-            icons[slot].sprite = image;
+            icons[slot].sprite = sprite;
             // Disabled when there is no sprite, since an Image with a null sprite draws a plain
             // rectangle.
-            icons[slot].enabled = image != null;
+            icons[slot].enabled = sprite != null;
             if (captions[slot] != null)
             {
                 // Show the slot number rather than an item quantity.
@@ -834,7 +834,7 @@ namespace ValheimBotanyPots
                 captions[slot].fontSize = 11f;
             }
 
-            displayedSeeds[slot] = sourceItem;
+            displayedSeeds[slot] = installedSeed;
         }
 
         internal static void Hide()
