@@ -254,10 +254,10 @@ internal sealed partial class BotanyPotBoardPanel : MonoBehaviour
 		if (chestTab && chest != null)
 		{
 			// The chest grid is read as 8 columns by 25 rows; slot 13 maps to column 5, row 1.
-			chestSlots = new ItemDrop.ItemData?[200];
+			chestSlots = new ItemDrop.ItemData?[BotanySeedChest.Width * BotanySeedChest.Rows];
 			for (int i = 0; i < chestSlots.Length; ++i)
 			{
-				ItemDrop.ItemData? item = chest.Storage?.GetItemAt(i % 8, i / 8);
+				ItemDrop.ItemData? item = chest.Storage?.GetItemAt(i % BotanySeedChest.Width, i / BotanySeedChest.Width);
 				chestSlots[i] = item;
 				state.Append('|').Append(BotanySeedChest.SeedId(item)).Append(':')
 					.Append(item != null ? item.m_stack : 0);

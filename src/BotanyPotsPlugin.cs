@@ -267,7 +267,7 @@ namespace ValheimBotanyPots
             harmony.PatchAll(typeof(BotanyPotsPlugin).Assembly);
             // Vanilla prefabs must exist before pieces can be cloned from them.
             PrefabManager.OnVanillaPrefabsAvailable += RegisterAll;
-            Logger.LogInfo("Botany Pots 0.7.70: Seed Table search focus and edit exits");
+            Logger.LogInfo(NAME + " " + VERSION + ": Seed Table search focus and edit exits");
         }
         /// <summary>
         /// Optional patch for another mod's category filter, found by type name. If the type or a
@@ -531,9 +531,9 @@ namespace ValheimBotanyPots
                 // Throws into the outer catch, so the chest is not registered.
                 if (container == null) throw new InvalidOperationException("Missing native Container");
                 container.m_name = BotanyLocalization.Token("seed_chest");
-                container.m_width = 8;
+                container.m_width = BotanySeedChest.Width;
                 // 8 x 25 = 200 slots.
-                container.m_height = 25;
+                container.m_height = BotanySeedChest.Rows;
                 prefab.AddComponent<BotanySeedChest>();
                 BotanyFittings.SeedChest(prefab, container);
                 RegisterPieceWithIcon(piece, prefab);

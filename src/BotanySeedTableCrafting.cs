@@ -11,7 +11,7 @@ namespace ValheimBotanyPots
             var station = player != null ? player.GetCurrentCraftingStation() : null;
             if (station == null) return false;
 
-            string stationName = "botany_seed_table_v1";
+            string stationName = BotanyPotsPlugin.SeedTablePrefabName;
             // The walk goes from the station up to the root, so a child of the table counts. The
             // "(Clone)" suffix Unity adds to instantiated names is accepted as well.
             for (Transform transform = station.transform; transform != null; transform = transform.parent)
