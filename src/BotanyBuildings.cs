@@ -249,10 +249,7 @@ namespace ValheimBotanyPots
                     // both ends.
                     if ((i & 1) == 0)
                     {
-                        Vector3 flowerCenter = p + V(0f, 0f, -0.016f);
-                        float size = 0.064f;
-                        Surface flower = i == 2 ? Surface.Pink : i == 4 ? Surface.Blue : Surface.Cream;
-                        Flower(flowerCenter, size, flower);
+                        Flower(p + V(0f, 0f, -0.016f), 0.064f, i == 2 ? Surface.Pink : i == 4 ? Surface.Blue : Surface.Cream);
                     }
                     previous = p;
                 }

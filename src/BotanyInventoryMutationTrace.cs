@@ -201,9 +201,8 @@ namespace ValheimBotanyPots
             if (recoveryInProgress || chest == null || chest.GetComponentInParent<BotanyPotProduction>() == null) return;
             var destination = chest.GetInventory();
             if (destination == null || destination.GetAllItems().Count != 0 || InvLoad == null) return;
-            var source = preLoadBytes;
             // Payloads of six bytes or fewer are treated as holding nothing to restore.
-            if (source == null || source.Length <= 6) return;
+            if (preLoadBytes == null || preLoadBytes.Length <= 6) return;
 
             try
             {
@@ -214,7 +213,7 @@ namespace ValheimBotanyPots
                 if (disposable == null) return;
                 // Validation parse only. It never becomes chest.GetInventory() and
                 // cannot publish state if native Valheim code throws midway.
-                InvLoad.Invoke(disposable, new object[] { new ZPackage((byte[])source.Clone()) });
+                InvLoad.Invoke(disposable, new object[] { new ZPackage((byte[])preLoadBytes.Clone()) });
                 var candidate = disposable.GetAllItems();
                 if (candidate == null || candidate.Count == 0) return;
                 var expected = Signature(disposable);
@@ -257,16 +256,16 @@ namespace ValheimBotanyPots
                 }
                 else BotanyDeepTrace.Log("LOAD_RECOVERY_NOT_OWNER", "pot=" + chest.name);
 
-                int id = chest.GetInstanceID(); var stable = expected;
+                int id = chest.GetInstanceID();
                 string loggedSignature;
                 // The info log fires once per pot instance and contents. Repeats of an identical
                 // recovery go only to the deep trace.
-                if (!LoggedRecoveries.TryGetValue(id, out loggedSignature) || loggedSignature != stable)
+                if (!LoggedRecoveries.TryGetValue(id, out loggedSignature) || loggedSignature != expected)
                 {
-                    LoggedRecoveries[id] = stable;
-                    Debug.Log("[Botany Pots/Recovery] LOAD_RECOVERY_SUCCESS pot=" + chest.name + " restored=" + actual + " sourceBytes=" + source.Length);
+                    LoggedRecoveries[id] = expected;
+                    Debug.Log("[Botany Pots/Recovery] LOAD_RECOVERY_SUCCESS pot=" + chest.name + " restored=" + actual + " sourceBytes=" + preLoadBytes.Length);
                 }
-                BotanyDeepTrace.Log("LOAD_RECOVERY_SUCCESS", "pot=" + chest.name + " restored=" + actual + " sourceBytes=" + source.Length + " zdoAfter=" + BotanyZdoStorageTrace.State(chest));
+                BotanyDeepTrace.Log("LOAD_RECOVERY_SUCCESS", "pot=" + chest.name + " restored=" + actual + " sourceBytes=" + preLoadBytes.Length + " zdoAfter=" + BotanyZdoStorageTrace.State(chest));
             }
             catch (Exception ex)
             {

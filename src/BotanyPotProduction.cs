@@ -476,8 +476,7 @@ public sealed class BotanyPotProduction : MonoBehaviour
     {
         if (view == null || !view.IsValid() || !view.IsOwner()) return;
         // Refund seeds left in slots beyond the current capacity, once per pot.
-        int oldCapacity = SlotCount;
-        int capacity = oldCapacity;
+        int capacity = SlotCount;
         switch (capacity)
         {
             case 3: capacity = 5; break;

@@ -153,9 +153,8 @@ internal sealed class BotanySeedCatalog : MonoBehaviour
         Row(pageRow, -27f, 22f, 2f, 2f);
         RectTransform previousSlot = Node(pageRow, "Previous page");
         PlaceSideButton(previousSlot, false);
-        RectTransform nextSlot;
         previous = MakeButton(previousSlot, "‹", () => ChangePage(-1), out _);
-        nextSlot = Node(pageRow, "Next page");
+        RectTransform nextSlot = Node(pageRow, "Next page");
         PlaceSideButton(nextSlot, true);
         next = MakeButton(nextSlot, "›", () => ChangePage(1), out _);
         status = MakeText(pageRow, "", TextAnchor.MiddleCenter);

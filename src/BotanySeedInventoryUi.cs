@@ -568,10 +568,9 @@ namespace ValheimBotanyPots
                 // does not move the grid on every check.
                 if (delta.sqrMagnitude > 0.5f)
                 {
-                    RectTransform nativeTransform = outputGrid;
                     // delta is in panel-local units, so it is converted to a world-space vector
                     // before it is added to the world position.
-                    nativeTransform.position += containerPanel.TransformVector(new Vector3(delta.x, delta.y, 0f));
+                    outputGrid.position += containerPanel.TransformVector(new Vector3(delta.x, delta.y, 0f));
                 }
             }
 
@@ -651,12 +650,10 @@ namespace ValheimBotanyPots
                 backgroundOriginalPosition = backgroundRect.anchoredPosition;
             }
 
-            float widthOffset;
-            float heightOffset;
             // Measured against the background's current size, so once it is big enough the offsets
             // are zero and repeated calls change nothing; Hide restores the captured size.
-            widthOffset = Mathf.Max(0f, Mathf.Max(targetPanelWidth, panelOriginalRectSize.x) - backgroundRect.rect.width);
-            heightOffset = Mathf.Max(0f, Mathf.Max(targetPanelHeight, panelOriginalRectSize.y) - backgroundRect.rect.height);
+            float widthOffset = Mathf.Max(0f, Mathf.Max(targetPanelWidth, panelOriginalRectSize.x) - backgroundRect.rect.width);
+            float heightOffset = Mathf.Max(0f, Mathf.Max(targetPanelHeight, panelOriginalRectSize.y) - backgroundRect.rect.height);
             if (widthOffset > 0.5f || heightOffset > 0.5f)
             {
                 backgroundRect.sizeDelta += new Vector2(widthOffset, heightOffset);
