@@ -99,15 +99,15 @@ namespace ValheimBotanyPots
                 return false;
             if (query.Length == 0)
                 return true;
-            var culture = System.Globalization.CultureInfo.CurrentCulture.CompareInfo;
+            var compareInfo = System.Globalization.CultureInfo.CurrentCulture.CompareInfo;
             // The search ignores case and diacritics, so "bar" also finds "Bär".
             var options = System.Globalization.CompareOptions.IgnoreCase |
                           System.Globalization.CompareOptions.IgnoreNonSpace;
             // A match on the localized seed name, the localized crop name or the raw crop id is
             // enough.
-            return culture.IndexOf(BotanyLocalization.SeedName(seed.NameToken, seed.Crop), query, options) >= 0 ||
-                   culture.IndexOf(BotanyLocalization.CropName(seed.NameToken, seed.Crop), query, options) >= 0 ||
-                   culture.IndexOf(seed.Crop, query, options) >= 0;
+            return compareInfo.IndexOf(BotanyLocalization.SeedName(seed.NameToken, seed.Crop), query, options) >= 0 ||
+                   compareInfo.IndexOf(BotanyLocalization.CropName(seed.NameToken, seed.Crop), query, options) >= 0 ||
+                   compareInfo.IndexOf(seed.Crop, query, options) >= 0;
         }
         internal sealed class SeedSource { public string Id; public string Name; public int Count; }
 
@@ -1194,9 +1194,9 @@ namespace ValheimBotanyPots
                     if (req == null || req.m_resItem == null) continue;
                     string ingredient = PrefabName(req.m_resItem);
                     if (string.Equals(ingredient, prefab, StringComparison.OrdinalIgnoreCase)) continue;
-                    int st = IngredientStage(ingredient);
-                    if (st == 0) { string ignored; st = BiomeNameStage(ingredient, out ignored); }
-                    if (st > local) { local = st; localReason = "ingredient:" + ingredient; }
+                    int ingredientStage = IngredientStage(ingredient);
+                    if (ingredientStage == 0) { string ignored; ingredientStage = BiomeNameStage(ingredient, out ignored); }
+                    if (ingredientStage > local) { local = ingredientStage; localReason = "ingredient:" + ingredient; }
                 }
                 if (local > ownRecipe) ownRecipe = local;
                 if (local > 0) evidenceParts.Add("crafted-using:" + localReason + "(T" + local + ")");
@@ -1436,13 +1436,13 @@ namespace ValheimBotanyPots
             {
                 // The registry is copied with ToList, so registering new seeds inside the loop
                 // cannot change the collection being enumerated.
-                foreach (IModPrefab mp in ModQuery.GetPrefabs().ToList())
+                foreach (IModPrefab modPrefab in ModQuery.GetPrefabs().ToList())
                 {
-                    if (mp == null || mp.Prefab == null || mp.SourceMod == null) continue;
+                    if (modPrefab == null || modPrefab.Prefab == null || modPrefab.SourceMod == null) continue;
                     // Both this check and the botany_ prefix check keep this plugin's own seeds
                     // and buildings from being scanned back in as modded resources.
-                    if (mp.SourceMod.GUID == GUID) continue; // do not scan our own resources back as modded output
-                    GameObject prefab = mp.Prefab;
+                    if (modPrefab.SourceMod.GUID == GUID) continue; // do not scan our own resources back as modded output
+                    GameObject prefab = modPrefab.Prefab;
                     ItemDrop drop = prefab.GetComponent<ItemDrop>();
                     if (drop == null || drop.m_itemData == null || drop.m_itemData.m_shared == null) continue;
                     string name = prefab.name.Replace("(Clone)", "").Trim();
@@ -1452,7 +1452,7 @@ namespace ValheimBotanyPots
                     ScanRow row;
                     // One row per prefab is kept across menu and world passes, so each pass
                     // overwrites its status instead of adding a duplicate line.
-                    if (!scanRows.TryGetValue(name, out row)) { row = new ScanRow { Prefab = name, Source = mp.SourceMod.Name, Type = type, Tier = "-", Confidence = "-", Ingredients = "", Evidence = "", Status = "" }; scanRows[name] = row; }
+                    if (!scanRows.TryGetValue(name, out row)) { row = new ScanRow { Prefab = name, Source = modPrefab.SourceMod.Name, Type = type, Tier = "-", Confidence = "-", Ingredients = "", Evidence = "", Status = "" }; scanRows[name] = row; }
 
                     // A crop that already has a seed only counts as previous. In the world pass a
                     // registered row gets its tier re-checked against the recipes that exist now.
@@ -1501,8 +1501,8 @@ namespace ValheimBotanyPots
                     // The pair layout {crop, amount, support, amount} is the one
                     // RefreshRegisteredTier later edits at indices 2 and 3.
                     SeedDef def = new SeedDef(name, null, name, mainAmount.ToString(), support, supportAmount.ToString());
-                    def.SourceId = mp.SourceMod.GUID;
-                    def.SourceName = mp.SourceMod.Name;
+                    def.SourceId = modPrefab.SourceMod.GUID;
+                    def.SourceName = modPrefab.SourceMod.Name;
                     row.Ingredients = name + " x" + mainAmount + " + " + support + " x" + supportAmount;
                     try
                     {

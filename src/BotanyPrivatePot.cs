@@ -1064,10 +1064,10 @@ public sealed class BotanyPrivatePot : MonoBehaviour, Hoverable, Interactable
         else
         {
             // Install the seed currently dragged in the native inventory.
-            var draggedSeed = GetNativeDraggedSeed();
-            if (draggedSeed != null && draggedSeed.m_dropPrefab != null)
+            var nativeSeed = GetNativeDraggedSeed();
+            if (nativeSeed != null && nativeSeed.m_dropPrefab != null)
             {
-                string seed = draggedSeed.m_dropPrefab.name.Replace("(Clone)", "").Trim();
+                string seed = nativeSeed.m_dropPrefab.name.Replace("(Clone)", "").Trim();
                 pot.InstallSeed(slot, seed);
                 // The native drag is cleared only if the slot now holds the seed, so a failed
                 // install leaves the item in the player's hand.
